@@ -58,7 +58,8 @@ namespace FourthBossMod
         }
     }
 
-    public class FourthBossPlugin : MonoBehaviour
+    [BepInEx.BepInPlugin("com.custom.fourth.boss", "FourthBossMod", "1.1.0")]
+    public class FourthBossPlugin : BepInEx.BaseUnityPlugin
     {
         public static bool IsProxyLoot = false;
         public static bool ForceBossNight = false;

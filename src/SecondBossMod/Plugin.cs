@@ -50,7 +50,8 @@ namespace SecondBossMod
 		}
 	}
 
-	public class SecondBossPlugin : MonoBehaviour
+	[BepInPlugin("com.custom.second.boss", "SecondBossMod", "1.0.0")]
+	public class SecondBossPlugin : BaseUnityPlugin
 	{
 		/// <summary>
 		/// Shared flags with the same names as the other boss plugin's. They are declared here but

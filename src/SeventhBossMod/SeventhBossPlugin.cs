@@ -22,7 +22,8 @@ using UnityEngine;
 
 namespace SeventhBossMod
 {
-    public class SeventhBossPlugin : MonoBehaviour
+    [BepInPlugin("com.custom.seventh.boss", "SeventhBossMod", "1.0.1")]
+    public class SeventhBossPlugin : BaseUnityPlugin
     {
         public static bool IsProxyLoot = false;
         public static float BlockVanillaDropsUntil = 0f;

@@ -61,7 +61,8 @@ public static class SolarFaderLoc
     }
 }
 
-public class SixthBossPlugin : MonoBehaviour
+[BepInPlugin("com.custom.sixth.boss", "SixthBossMod", "3.2.0")]
+public class SixthBossPlugin : BaseUnityPlugin
 {
     public static bool IsProxyLoot = false;
 

@@ -19,7 +19,8 @@ using UnityEngine;
 
 namespace SlimeBossMod
 {
-    public class SlimeBossPlugin : MonoBehaviour
+    [BepInPlugin("com.custom.slimecube.boss", "SlimeBossMod", "2.7.0")]
+    public class SlimeBossPlugin : BaseUnityPlugin
     {
         /// <summary>
         /// Filled by RegisterInScene and read by ApplySlimeLook. Each field stays null if none of

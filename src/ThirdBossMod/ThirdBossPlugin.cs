@@ -64,7 +64,8 @@ namespace ThirdBossMod
         }
     }
 
-    public class ThirdBossPlugin : MonoBehaviour
+    [BepInEx.BepInPlugin("com.custom.third.boss", "ThirdBossMod", "1.0.0")]
+    public class ThirdBossPlugin : BepInEx.BaseUnityPlugin
     {
         public static bool IsProxyLoot = false;
         public static float BlockVanillaDropsUntil = 0f;

@@ -40,6 +40,7 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
         private readonly HashSet<string> m_keywords = new HashSet<string>();
+        private readonly Dictionary<string, Vector2> m_scales = new Dictionary<string, Vector2>();
         public Shader shader;
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
@@ -48,6 +49,7 @@ namespace UnityEngine
             shader = source.shader; name = source.name;
             foreach (var c in source.m_colors) m_colors[c.Key] = c.Value;
             foreach (var t in source.m_textures) m_textures[t.Key] = t.Value;
+            foreach (var t in source.m_scales) m_scales[t.Key] = t.Value;
             m_keywords.UnionWith(source.m_keywords);
         }
 
@@ -59,6 +61,9 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => m_textures[property] = value;
         public Texture GetTexture(string property) => m_textures.TryGetValue(property, out Texture t) ? t : null;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+        public void SetTextureScale(string property, Vector2 scale) => m_scales[property] = scale;
+        public Vector2 GetTextureScale(string property) => m_scales.TryGetValue(property, out Vector2 s) ? s : new Vector2(1f, 1f);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
@@ -67,6 +72,7 @@ namespace UnityEngine
         [SerializeField] private bool m_Enabled = true;
         [SerializeField] private Material[] m_Materials = new Material[0];
         private bool m_instanced;
+        public bool forceRenderingOff;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material sharedMaterial
@@ -150,6 +156,15 @@ namespace UnityEngine
             public float rateOverTimeMultiplier { get => m_system.m_rateOverTimeMultiplier; set => m_system.m_rateOverTimeMultiplier = value; }
         }
 
+        public struct ColorOverLifetimeModule
+        {
+            private readonly ParticleSystem m_system;
+            internal ColorOverLifetimeModule(ParticleSystem system) { m_system = system; }
+            public bool enabled { get => m_system.m_colorOverLifetime; set => m_system.m_colorOverLifetime = value; }
+        }
+
+        public bool m_colorOverLifetime;
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public bool isPlaying => m_playing;
@@ -189,6 +204,8 @@ namespace UnityEngine
         private bool m_playing;
         public float volume = 1f;
         public float pitch = 1f;
+        public float spatialBlend;
+        public float maxDistance = 500f;
         public bool isPlaying => m_playing;
         public void Play() => m_playing = true;
         public void Stop() => m_playing = false;

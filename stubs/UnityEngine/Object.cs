@@ -8,6 +8,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
+    public enum Space { World, Self }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -197,6 +198,13 @@ namespace UnityEngine
             newParent?.m_children.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; }
             if (gameObject.activeInHierarchy) Frames.Wake(gameObject);
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
+        {
+            Quaternion turn = Quaternion.Euler(xAngle, yAngle, zAngle);
+            if (relativeTo == Space.Self) localRotation = localRotation * turn;
+            else rotation = turn * rotation;
         }
 
         public Transform Find(string childName) => m_children.FirstOrDefault(c => c.name == childName && !c.m_destroyed);
