@@ -297,11 +297,13 @@ namespace SixthBossMod
                         GameObject fx = UnityEngine.Object.Instantiate(stomp, __instance.transform.position + Vector3.up * 2.0f, Quaternion.identity);
                         fx.transform.localScale *= 4.5f;
                     }
-                    fader.DropAshlandsBossLoot();
+                    // Shown before the loot call, which opens the window in which BlockProxyDeathText
+                    // drops any text naming Fader.
                     if (MessageHud.instance != null)
                     {
                         MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, SolarFaderLoc.Get("defeated"), 0, null, false, true);
                     }
+                    fader.DropAshlandsBossLoot();
                 }
             }
         }

@@ -218,9 +218,11 @@ namespace ThirdBossMod
             }
             if ( b != null )
             {
-                b.DropBranchLoot();
+                // Shown before the loot call, which opens the window in which BlockProxyDeathText
+                // drops any text naming the Elder.
                 if ( MessageHud.instance != null )
                     MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, BranchLoc.Get("defeated"), 0, null, false, true);
+                b.DropBranchLoot();
             }
         }
 

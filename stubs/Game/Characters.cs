@@ -375,12 +375,15 @@ public class MonsterAI : BaseAI
 {
     public bool m_fleeIfNotAlerted, m_circulateWhileCharging = true;
     public float m_minAttackInterval;
+    private Character m_targetCreature;
 
-    /// <summary>Alerts on the closest player in range and walks up to it.</summary>
+    /// <summary>Keeps to its target, else alerts on the closest player in range, and walks up to it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override bool UpdateAI(float dt)
     {
-        Player target = Player.GetClosestPlayer(transform.position, IsAlerted() || HuntPlayer() ? m_viewRange : m_alertRange);
+        Character target = m_targetCreature != null && !m_targetCreature.IsDead() ? m_targetCreature
+            : Player.GetClosestPlayer(transform.position, IsAlerted() || HuntPlayer() ? m_viewRange : m_alertRange);
+        m_targetCreature = target;
         if (target == null) { m_character.SetMoveDir(Vector3.zero); return true; }
         if (!IsAlerted()) Alert();
         Vector3 d = target.transform.position - transform.position;
