@@ -73,7 +73,7 @@ public static class World
         Creature("GoblinShaman_attack_fireball", 1f, new string[0]);
         Creature("GoblinShaman_attack_poke", 1f, new string[0]);
         Creature("TentaRoot", 20f, new string[0]);
-        Creature("Player", 1e9f, new string[0]);
+        Creature("Player", 1e6f, new string[0]);
 
         foreach (Type plugin in Plugins) new GameObject("BepInEx_" + plugin.Name).AddComponent(plugin);
 

@@ -20,6 +20,7 @@ static class Host
         Frames.Run(16f);
         foreach (ItemDrop item in World.ItemsOnGround()) UnityEngine.Object.Destroy(item.gameObject);
         foreach (var item in Player.GetInventory().GetAllItems().ToList()) Player.GetInventory().RemoveItem(item.m_shared.m_name, item.m_stack);
+        Player.Heal(Player.GetMaxHealth());
         Frames.Step();
     }
 
