@@ -20,11 +20,10 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         internal ConfigEntry(string section, string key, T defaultValue, string description)
         {
-            Section = section; Key = key; Description = description; DefaultValue = defaultValue; Value = defaultValue;
+            Section = section; Key = key; Description = description; Value = defaultValue;
         }
 
         public override string GetSerializedValue() => Convert.ToString(Value, CultureInfo.InvariantCulture);
@@ -36,7 +35,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, ConfigEntryBase> m_entries = new Dictionary<string, ConfigEntryBase>();
         private Dictionary<string, string> m_fileValues = new Dictionary<string, string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -52,7 +50,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             m_entries[section + "." + key] = entry;
             if (m_fileValues.TryGetValue(section + "." + key, out string raw)) Apply(entry, raw);
-            else if (SaveOnConfigSet) Save();
+            else Save();
             return entry;
         }
 

@@ -171,7 +171,6 @@ public class Character : MonoBehaviour
     public float GetHealth() => m_currentHealth;
     public float GetMaxHealth() => m_maxHealth;
     public SEMan GetSEMan() => m_seman;
-    public Vector3 GetMoveDir() => m_moveDir;
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public Collider GetCollider() => GetComponent<Collider>();

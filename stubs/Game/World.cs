@@ -43,9 +43,7 @@ public class ZDO
     public readonly ZDOID m_uid = new ZDOID(1, s_nextID++);
 
     public void Set(string name, bool value) => m_values[name] = value;
-    public void Set(string name, float value) => m_values[name] = value;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out object v) && v is bool b ? b : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name, out object v) && v is float f ? f : defaultValue;
 }
 
 public class ZNetView : MonoBehaviour
@@ -122,7 +120,7 @@ public class ItemDrop : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
 
-    public void SetStack(int stack) => m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize);
+    public void SetStack(int stack) => m_itemData.m_stack = Math.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize);
 }
 
 [Serializable]

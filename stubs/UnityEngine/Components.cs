@@ -80,7 +80,6 @@ namespace UnityEngine
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
             set { m_Materials = new[] { value }; m_instanced = false; }
         }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])value.Clone(); m_instanced = false; } }
         /// <summary>The first read gives this renderer its own copies, and each read hands back a
         /// new array of them.</summary>
         public Material[] materials
@@ -111,13 +110,11 @@ namespace UnityEngine
         public Color startColor = Color.white, endColor = Color.white;
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Light : Behaviour
@@ -132,7 +129,6 @@ namespace UnityEngine
     {
         public Color m_startColor = Color.white;
         public float m_rateOverTimeMultiplier = 1f;
-        private bool m_playing = true;
 
         public struct MinMaxGradient
         {
@@ -167,9 +163,8 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying => m_playing;
-        public void Play(bool withChildren = true) => m_playing = true;
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) => m_playing = false;
+        /// <summary>Nothing is emitted here, so there is nothing to stop.</summary>
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
     }
 
     public class Collider : Component
@@ -201,13 +196,10 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        private bool m_playing;
         public float volume = 1f;
-        public float pitch = 1f;
         public float spatialBlend;
         public float maxDistance = 500f;
-        public bool isPlaying => m_playing;
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
+        /// <summary>Nothing sounds here, so there is nothing to stop.</summary>
+        public void Stop() { }
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.fixedDeltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             List<MonoBehaviour> live = LiveBehaviours();
             foreach (MonoBehaviour mb in live)
                 if (!mb.m_started && IsLive(mb)) { mb.m_started = true; Call(mb, "Start"); }
@@ -132,7 +131,7 @@ namespace UnityEngine
 
         private static GameObject CopyObjects(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag };
+            var go = new GameObject(source.name);
             go.m_activeSelf = source.m_activeSelf;
             map[source] = go;
             map[source.transform] = go.transform;

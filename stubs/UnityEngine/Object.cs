@@ -57,8 +57,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true;
-        public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
         public GameObject gameObject => this;
 
@@ -131,7 +129,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
 
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
@@ -145,7 +142,6 @@ namespace UnityEngine
     {
         [SerializeField] private bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
     }
 
     /// <summary>Frames calls Awake, Start, FixedUpdate, Update, LateUpdate and OnDestroy by name.</summary>
@@ -164,9 +160,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
-        public Transform root => m_parent == null ? this : m_parent.root;
 
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
         public Quaternion rotation
