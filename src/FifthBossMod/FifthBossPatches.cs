@@ -132,10 +132,10 @@ namespace FifthBossMod
             if (__instance == null) return;
             string goName = __instance.gameObject.name;
             string dropName = (__instance.m_itemData != null && __instance.m_itemData.m_dropPrefab != null) ? __instance.m_itemData.m_dropPrefab.name : "";
-            // Trophy and claw items matching these names are destroyed on every spawn, whatever
-            // the flags say.
+            // Trophy and claw items matching these names are destroyed, like the goblin loot below,
+            // only while the proxy flag or the time window is active.
             bool isTrophy = goName.Contains("TrophyUlv") || dropName == "TrophyUlv" || goName.Contains("WolfClaw") || dropName == "WolfClaw";
-            if (isTrophy)
+            if (isTrophy && (FifthBossPlugin.IsProxyLoot || FifthBossPlugin.BlockVanillaDropsUntil > Time.time))
             {
                 __instance.gameObject.SetActive(false);
                 if (ZNetScene.instance != null) ZNetScene.instance.Destroy(__instance.gameObject);

@@ -75,15 +75,22 @@ public class RuleTests
     }
 
     [Fact]
-    public void AshenWolfTarsPlayersNearbyAndItsStockTrophiesNeverStay()
+    public void AshenWolfTarsPlayersNearbyAndStockTrophiesGoOnlyRightAfterItsDeath()
     {
-        Host.Summon(4);
+        Character wolf = Host.Summon(4);
         Frames.Run(1.1f);
         Assert.True(Host.Player.GetSEMan().HaveStatusEffect("Tared".GetStableHashCode()));
 
         Object.Instantiate(World.Scene.GetPrefab("TrophyUlv"), Vector3.zero, Quaternion.identity);
         Frames.Run(0.1f);
-        Assert.DoesNotContain(World.ItemsOnGround(), i => i.m_itemData.m_dropPrefab.name == "TrophyUlv");
+        Assert.Contains(World.ItemsOnGround(), i => i.m_itemData.m_dropPrefab.name == "TrophyUlv");
+
+        World.Strike(wolf, 1e6f);
+        Frames.Run(0.1f);
+        int before = World.ItemsOnGround().Count(i => i.m_itemData.m_dropPrefab.name == "TrophyUlv");
+        Object.Instantiate(World.Scene.GetPrefab("TrophyUlv"), Vector3.zero, Quaternion.identity);
+        Frames.Run(0.1f);
+        Assert.Equal(before, World.ItemsOnGround().Count(i => i.m_itemData.m_dropPrefab.name == "TrophyUlv"));
     }
 
     [Fact]
