@@ -53,10 +53,10 @@ namespace FifthBossMod
         public static bool IsProxyLoot = false;
         public static float BlockVanillaDropsUntil = 0f;
         /// <summary>
-        /// Set only after the clone is built, so an exception leaves it false and the next scene
-        /// tries again.
+        /// Set to the scene only after the clone is built in it, so an exception leaves it unset and
+        /// the next call tries again, and each new scene gets the clone too.
         /// </summary>
-        private static bool _registered = false;
+        private static ZNetScene _registeredScene = null;
 
         public void Awake()
         {
@@ -72,11 +72,11 @@ namespace FifthBossMod
 
         public static void RegisterInScene(ZNetScene scene)
         {
-            if (_registered || scene == null) return;
+            if (_registeredScene == scene || scene == null) return;
             try
             {
                 CreateAshenWolf(scene, "Boss_AshenWolf");
-                _registered = true;
+                _registeredScene = scene;
                 Debug.Log("[FifthBoss] v1.0.0 Пепельный Волк Сурта зарегистрирован!");
             }
             catch (Exception ex) { Debug.LogError("[FifthBoss] " + ex); }

@@ -82,23 +82,23 @@ namespace FourthBossMod
         }
 
         /// <summary>
-        /// Set only after all three prefabs are created; an exception leaves it false, so a later
-        /// call tries again.
+        /// Set to the scene only after all three prefabs are created in it; an exception leaves it
+        /// unset, so a later call tries again, and each new scene gets them too.
         /// </summary>
-        private static bool _registered = false;
+        private static ZNetScene _registeredScene = null;
 
         public static void RegisterInScene(ZNetScene scene)
         {
             // Each Create method also skips names the scene already knows, so a retry after a
             // partial failure does not duplicate prefabs.
-            if (_registered || scene == null) return;
+            if (_registeredScene == scene || scene == null) return;
             try
             {
                 CreateModerOffspring(scene, "Minion_ModerOffspring");
                 CreatePlagueBoneWyrm(scene, "Boss_PlagueBoneWyrm");
                 CreateBroodAnchor(scene, "Boss_ModerBroodAnchor");
 
-                _registered = true;
+                _registeredScene = scene;
                 UnityEngine.Debug.Log("[FourthBoss] v1.1.0 Потомки Моудер (1 стадия) + Чумной Костяной Вирм (2 стадия) зарегистрированы!");
             }
             catch (Exception e)

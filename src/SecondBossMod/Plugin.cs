@@ -1,7 +1,7 @@
 /*
  * Registers a second boss: a recolored, larger clone of the first forest boss, plus a glowing orb
  * minion cloned from a flying creature. SecondBossPlugin.Awake applies Harmony patches and adds
- * display-name translations. RegisterInScene builds both prefabs once per process and inserts them
+ * display-name translations. RegisterInScene builds both prefabs once per scene and inserts them
  * into ZNetScene's list and name lookup so GetPrefab can find them. SpiritLoc provides message
  * texts by key, depending on the selected game language.
  */
@@ -59,7 +59,7 @@ namespace SecondBossMod
 		/// </summary>
 		public static bool IsProxyLoot = false;
 		public static float BlockVanillaDropsUntil = 0f;
-		private static bool _registered = false;
+		private static ZNetScene _registeredScene = null;
 
 		public void Awake()
 		{
@@ -91,15 +91,15 @@ namespace SecondBossMod
 
 		public static void RegisterInScene(ZNetScene scene)
 		{
-			// _registered is set only after both builders finish. If one throws, the error is
+			// _registeredScene is set only after both builders finish. If one throws, the error is
 			// logged and the next scene Awake tries again; each builder returns early when its
 			// prefab already exists.
-			if (_registered || scene == null) return;
+			if (_registeredScene == scene || scene == null) return;
 			try
 			{
 				CreateLightningOrb(scene, "Minion_LightningOrb");
 				CreateSpiritEikthyr(scene, "Boss_SpiritEikthyr");
-				_registered = true;
+				_registeredScene = scene;
 				Debug.Log("[SecondBoss] v1.0.0 Дух Эйктюра и Электрические сферы зарегистрированы!");
 			}
 			catch (System.Exception ex)

@@ -28,10 +28,10 @@ namespace SeventhBossMod
         public static bool IsProxyLoot = false;
         public static float BlockVanillaDropsUntil = 0f;
         /// <summary>
-        /// Set only after all three builders return without throwing, so a failed pass leaves it
-        /// false and a later call tries again.
+        /// Set to the scene only after all three builders return without throwing, so a failed
+        /// pass leaves it unset and a later call tries again; a new scene gets its own pass.
         /// </summary>
-        private static bool _registered = false;
+        private static ZNetScene _registeredScene = null;
 
         public void Awake()
         {
@@ -49,8 +49,8 @@ namespace SeventhBossMod
 
         public static void RegisterInScene(ZNetScene scene)
         {
-            // Once a pass has succeeded, every later call returns here without touching the scene.
-            if (_registered || scene == null) return;
+            // Once a pass has succeeded, every later call with the same scene returns here.
+            if (_registeredScene == scene || scene == null) return;
             try
             {
                 // All three builders share one try, so if the valkyrie builder throws, the witch
@@ -58,7 +58,7 @@ namespace SeventhBossMod
                 CreatePlagueValkyrie(scene, "Boss_PlagueValkyrie");
                 CreateBogWitch(scene, "Boss_BogWitch");
                 CreateWitchBroomMinion(scene, "Boss_WitchBroomMinion");
-                _registered = true;
+                _registeredScene = scene;
                 UnityEngine.Debug.Log("[SeventhBoss] v1.0.1 Валькирия, Ведьма и призывная метла зарегистрированы!");
             }
             catch (Exception ex) { UnityEngine.Debug.LogError("[SeventhBoss] " + ex); }

@@ -106,26 +106,26 @@ public class SixthBossPlugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Guards RegisterInScene so that the crystal and the boss are built once per process, not once
-    /// per scene.
+    /// Guards RegisterInScene so that the crystal and the boss are built once per scene, and again
+    /// for each new scene.
     /// </summary>
-    private static bool _registered = false;
+    private static ZNetScene _registeredScene = null;
 
     public static void RegisterInScene(ZNetScene scene)
     {
         // A null scene returns without setting the flag, so a later call with a real scene still
         // registers.
-        if (_registered || scene == null) return;
+        if (_registeredScene == scene || scene == null) return;
         try
         {
             // The crystal is built before the boss; if the crystal builder throws, the boss is not
             // attempted on this call.
             CreateSolarCrystal(scene, "Minion_SolarCrystal");
             CreateSolarFader(scene, "Boss_SolarSeraphFader");
-            // Set only after both builders return. An exception leaves it false so that a later
+            // Set only after both builders return. An exception leaves it unset so that a later
             // call retries, and the builders' existing-prefab checks then skip whatever was
             // already created.
-            _registered = true;
+            _registeredScene = scene;
             Debug.Log("[SixthBoss] v3.2.0 Солнечный Серафим Фейдер зарегистрирован!");
         }
         catch (Exception ex)

@@ -33,11 +33,11 @@ namespace SlimeBossMod
         public static Material MatShield;
 
         /// <summary>
-        /// Set only after a whole pass finishes without an exception, so later calls return at
-        /// once. After an exception the next call tries again, and the name checks in the builders
+        /// Set to the scene only after a whole pass finishes without an exception, so later calls
+        /// with that scene return at once. After an exception the next call tries again, and the name checks in the builders
         /// skip clones that already exist.
         /// </summary>
-        private static bool _registered = false;
+        private static ZNetScene _registeredScene = null;
         public static bool IsProxyLoot = false;
         public static float BlockBonemassDropsUntil = 0f;
 
@@ -95,7 +95,7 @@ namespace SlimeBossMod
 
         public static void RegisterInScene(ZNetScene scene)
         {
-            if (_registered || scene == null) return;
+            if (_registeredScene == scene || scene == null) return;
 
             try
             {
@@ -118,7 +118,7 @@ namespace SlimeBossMod
                 // 3. КЛОНИРОВАНИЕ БОССА КУБА И ВСТАВЛЕНИЕ В БАЗУ ИГРЫ Valheim
                 CreateCubeBoss(scene, "Boss_SlimeCube", bossRef);
 
-                _registered = true;
+                _registeredScene = scene;
                 Debug.Log("[SlimeBoss] v2.7.0 Боевой Куб Слизи (4 родных материала) создан!");
             }
             catch (Exception ex) { Debug.LogError("[SlimeBoss] " + ex); }

@@ -99,21 +99,21 @@ namespace ThirdBossMod
         }
 
         /// <summary>
-        /// Set only after both clones succeed, so an exception leaves it false and the next scene
-        /// passed in retries.
+        /// Set to the scene only after both clones succeed, so an exception leaves it unset and the
+        /// next scene passed in retries.
         /// </summary>
-        private static bool _registered = false;
+        private static ZNetScene _registeredScene = null;
 
         public static void RegisterInScene(ZNetScene scene)
         {
-            if (_registered || scene == null) return;
+            if (_registeredScene == scene || scene == null) return;
             try
             {
                 // Each Create method returns early if its prefab is already in the scene, so a
                 // retry after a partial failure does not clone twice.
                 CreateTreeTroll(scene, "Minion_TreeTroll");
                 CreateElderBranch(scene, "Boss_ElderBranch");
-                _registered = true;
+                _registeredScene = scene;
                 Debug.Log("[ThirdBoss] v1.0.0 Ветка Древнего и Древесные тролли зарегистрированы!");
             }
             catch (Exception ex) { Debug.LogError("[ThirdBoss] " + ex); }

@@ -25,6 +25,15 @@ public class JobTests
         Localization.instance.SetLanguage("Russian");
         Assert.Equal(russian, Localization.instance.Localize(token));
         Localization.instance.SetLanguage("English");
+
+        // A world loaded again brings a new scene of stock prefabs; it gets the clones too.
+        var again = new GameObject("_NetScene");
+        again.SetActive(false);
+        ZNetScene fresh = again.AddComponent<ZNetScene>();
+        fresh.m_prefabs.AddRange(World.Scene.m_prefabs.Where(p => p.transform.parent.name == "_Prefabs"));
+        again.SetActive(true);
+        try { Assert.NotNull(fresh.GetPrefab(boss)); Assert.NotNull(fresh.GetPrefab(other)); }
+        finally { Object.Destroy(again); ZNetScene.instance = World.Scene; }
     }
 
     [Theory]
