@@ -35,9 +35,9 @@ namespace SeventhBossMod
 
         public void Awake()
         {
-            // Any exception from patching is caught and ignored, so the translations below are
+            // Any exception from patching is caught and logged, so the translations below are
             // still added.
-            try { new Harmony("com.custom.seventh.boss").PatchAll(); } catch {}
+            try { new Harmony("com.custom.seventh.boss").PatchAll(); } catch (Exception ex) { UnityEngine.Debug.LogError("[SeventhBoss] " + ex); }
 
             var loc = LocalizationManager.Instance.GetLocalization();
             // Keys are added without the leading $, and the m_name fields below refer to them as

@@ -103,7 +103,7 @@ namespace SlimeBossMod
                 GameObject bossRef = scene.GetPrefab("BlobMorkBig") ?? scene.GetPrefab("BlobMork") ?? scene.GetPrefab("BlobFrost");
 
                 MatFire = GrabMat(scene, "BlobLava", "Surtling", "BlobElite");                 // Огонь из Лавового Блоба / Сурта
-                MatFrost = GrabMat(scene, "BlobLava", "BlobMorkBig", "BlobFrost");
+                MatFrost = GrabMat(scene, "BlobFrost", "BlobMorkBig", "BlobLava");
                 MatPoison = GrabMat(scene, "Blob", "BlobElite");
                 MatShield = GrabMat(scene, "BlobTar", "BlobMorkBig", "BlobElite");
 

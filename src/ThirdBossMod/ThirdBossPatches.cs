@@ -162,10 +162,12 @@ namespace ThirdBossMod
                 return;
             string name = __instance.gameObject.name.ToLower();
             // A corpse is hidden when proxy loot is active, the drop-block window is still open,
-            // or its object name contains troll.
+            // or, while the Elder's branch fights, its object name contains troll; other troll
+            // corpses stay to give their loot.
             if ( ThirdBossPlugin.IsProxyLoot
                  || ThirdBossPlugin.BlockVanillaDropsUntil > Time.time
-                 || (__instance != null && (__instance.gameObject.name.ToLower().Contains("troll")
+                 || (__instance != null && UnityEngine.Object.FindObjectsByType<ElderBranchController>(FindObjectsSortMode.None).Length > 0
+                     && (__instance.gameObject.name.ToLower().Contains("troll")
                                              || __instance.gameObject.name.ToLower().Contains("treetroll"))) )
             {
                 // Renderers are turned off first, including inactive children, so the body is
