@@ -1,7 +1,8 @@
 /*
  * Runs the brood fight through the Character it is attached to, using that Character's health bar
  * as the encounter's shared bar. Start forces a dark environment and spawns seven offspring in a
- * ring, marking the spawn on the ZDO so a later instance skips it. While offspring live, Update
+ * ring, marking the spawn on the ZDO so a later instance skips it and takes over the living
+ * offspring. While offspring live, Update
  * moves this object to their centroid and sets its health to their combined health. When none is
  * alive it spawns the wyrm at the last survivor's position, then follows the wyrm and mirrors its
  * health. Once the wyrm is gone it drops loot a single time and sets its own health to zero.
@@ -91,8 +92,14 @@ namespace FourthBossMod
             if (_nview != null && _nview.GetZDO() != null)
             {
                 // The ZDO flag survives reloads, so an instance created for an already-spawned
-                // fight only marks itself as spawned.
-                if (_nview.GetZDO().GetBool("brood_spawned", false)) { _spawned = true; return; }
+                // fight marks itself as spawned and takes over the offspring still alive.
+                if (_nview.GetZDO().GetBool("brood_spawned", false))
+                {
+                    _spawned = true;
+                    foreach (Character c in Character.GetAllCharacters())
+                        if (c.name.StartsWith("Minion_ModerOffspring") && !c.IsDead()) { _brood.Add(c.gameObject); _stageMaxHp = c.GetMaxHealth() * 7f; }
+                    return;
+                }
                 _nview.GetZDO().Set("brood_spawned", true);
             }
             _spawned = true;
@@ -132,7 +139,14 @@ namespace FourthBossMod
             if (_phase2Active || _wyrmObj != null) return;
             if (_nview != null && _nview.GetZDO() != null)
             {
-                if (_nview.GetZDO().GetBool("brood_phase2", false)) { _phase2Active = true; return; }
+                if (_nview.GetZDO().GetBool("brood_phase2", false))
+                {
+                    // A reloaded instance follows the wyrm that is still alive.
+                    _phase2Active = true;
+                    foreach (Character c in Character.GetAllCharacters())
+                        if (c.name.StartsWith("Boss_PlagueBoneWyrm") && !c.IsDead()) { _wyrmObj = c.gameObject; _stageMaxHp = c.GetMaxHealth(); }
+                    return;
+                }
                 _nview.GetZDO().Set("brood_phase2", true);
             }
             // Set before the prefab lookup so a missing prefab does not cause a retry every frame.
@@ -236,6 +250,8 @@ namespace FourthBossMod
             if (_lootDropped) return;
             _lootDropped = true;
             SetMountainBlizzard(false);
+            // Only the owner drops the loot and kills the proxy, so it drops once for all peers.
+            if (_nview != null && !_nview.IsOwner()) return;
             AdditionalBossesMod.BossLootConfig.DropConfiguredLoot("4_ModerOffspring", transform.position);
             try
             {

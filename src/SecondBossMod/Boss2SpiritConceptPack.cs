@@ -219,13 +219,13 @@ namespace SecondBossMod
         }
 
         /// <summary>
-        /// Storm and orbs start when the boss appears; Start runs on every client, not only the
-        /// owner.
+        /// Storm and orbs start when the boss appears; Start runs on every client, and only the
+        /// owner spawns the networked orbs.
         /// </summary>
         private void Start()
         {
             SetStormWeather(true);
-            EnsureTwoOrbs();
+            if (_nview == null || _nview.IsOwner()) EnsureTwoOrbs();
         }
 
         /// <summary>

@@ -90,8 +90,8 @@ namespace SixthBossMod
             SetSunnyWeather(true);
             BuildFullLavaArena80mAndBasaltPlatforms();
             // Runs after the arena is built, so the crystal appears 3.15 m above the same centre
-            // the arena uses.
-            SpawnAltarCrystal();
+            // the arena uses. Only the owner spawns the networked crystal.
+            if (_nview == null || _nview.IsOwner()) SpawnAltarCrystal();
         }
 
         private void OnDestroy()
@@ -408,9 +408,10 @@ namespace SixthBossMod
             }
 
             _lavaTickTimer += Time.deltaTime;
-            // Once per second, every living player in the lava ring who is off an island takes 45
-            // fire damage. This repeats the zone test in IsPlayerInCustomLava without the
-            // boss-alive check, which the return at the top of Update already covers.
+            // Once per second, the local player, if alive in the lava ring and off an island, takes
+            // 45 fire damage, so each player is burned once, by the islands it sees. This repeats
+            // the zone test in IsPlayerInCustomLava without the boss-alive check, which the return
+            // at the top of Update already covers.
             if (_lavaTickTimer >= 1.0f)
             {
                 _lavaTickTimer = 0f;
@@ -418,7 +419,7 @@ namespace SixthBossMod
                 for (int i = 0; i < players.Count; i++)
                 {
                     Player p = players[i];
-                    if (p == null || p.IsDead()) continue;
+                    if (p == null || p.IsDead() || p != Player.m_localPlayer) continue;
                     float distFromArenaCenter = Vector2.Distance(new Vector2(p.transform.position.x, p.transform.position.z), new Vector2(_arenaCenter.x, _arenaCenter.z));
                     if (distFromArenaCenter >= 12.0f && distFromArenaCenter <= 96.0f)
                     {

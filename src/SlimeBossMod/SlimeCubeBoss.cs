@@ -1,7 +1,7 @@
 /*
  * Runs a phase-cycling slime boss and a timed boss-spawning ritual as two Unity components.
  * SlimeCubeController animates its cube on every client, while only the network owner advances the
- * 15-second area-blast cycle and the 60-second phase switch. ApplyPhase rewrites speed,
+ * 15-second area-blast cycle and the 60-second phase switch, which the other clients follow. ApplyPhase rewrites speed,
  * resistances and colour and summons minions, and the blast reads the current phase to choose its
  * colour, effects and damage type. DropStackedSwampLoot runs once: it drops configured loot, then
  * spawns a hidden, shrunken Bonemass copy and kills it with a player-attributed hit while
@@ -74,8 +74,11 @@ namespace SlimeBossMod
         {
             if (_char != null) _char.m_boss = true;
             // The initial Poison phase spawns its normal wave of two archers, with no post-shield
-            // wave.
-            ApplyPhase(SlimePhase.Poison, true, false);
+            // wave. A boss that has already started, or that another peer owns, only takes the
+            // phase stored on its ZDO.
+            ZDO zdo = _nview != null ? _nview.GetZDO() : null;
+            if (zdo != null && (!_nview.IsOwner() || zdo.GetBool("slime_started", false))) ApplyPhase((SlimePhase)zdo.GetInt("slime_phase", (int)SlimePhase.Poison), false, false);
+            else { if (zdo != null) zdo.Set("slime_started", true); ApplyPhase(SlimePhase.Poison, true, false); }
         }
 
         private void Update()
@@ -121,9 +124,14 @@ namespace SlimeBossMod
                 }
             }
 
-            // Everything above runs on every client. The timers below run only for the owner, or
-            // for any instance that has no ZNetView.
-            if (_nview != null && !_nview.IsOwner()) return;
+            // Everything above runs on every client, and other clients follow the owner's phase.
+            // The timers below run only for the owner, or for any instance that has no ZNetView.
+            if (_nview != null && !_nview.IsOwner())
+            {
+                int shared = _nview.GetZDO() != null ? _nview.GetZDO().GetInt("slime_phase", (int)_phase) : (int)_phase;
+                if (shared != (int)_phase) ApplyPhase((SlimePhase)shared, false, false);
+                return;
+            }
 
             _aoeTimer += Time.deltaTime;
             // The warning ring appears 2.5 s before the blast.
@@ -330,8 +338,10 @@ namespace SlimeBossMod
         /// </summary>
         private void ApplyPhase(SlimePhase phase, bool normalWave, bool postShieldSingleTypeWave)
         {
-            // Must be set before SetRes, which reads _phase to decide lightning immunity.
+            // Must be set before SetRes, which reads _phase to decide lightning immunity. The owner
+            // stores it on the ZDO for the other clients.
             _phase = phase;
+            if (_nview != null && _nview.IsOwner() && _nview.GetZDO() != null) _nview.GetZDO().Set("slime_phase", (int)phase);
             if (_char != null)
             {
                 bool shield = phase == SlimePhase.Shield;

@@ -104,6 +104,13 @@ namespace ThirdBossMod
         {
             if (_trollsSpawned) return;
             _trollsSpawned = true;
+            if (_nview != null && _nview.GetZDO() != null)
+            {
+                // Only the owner spawns the networked trolls, and the ZDO flag survives reloads, so
+                // they spawn once per fight; AreTrollsAlive still finds them nearby.
+                if (!_nview.IsOwner() || _nview.GetZDO().GetBool("trolls_spawned", false)) return;
+                _nview.GetZDO().Set("trolls_spawned", true);
+            }
             GameObject trollPrefab = ZNetScene.instance.GetPrefab("Minion_TreeTroll");
             if (trollPrefab == null) return;
 
@@ -335,7 +342,7 @@ namespace ThirdBossMod
         }
 
         /// <summary>
-        /// Spawns 12 healing-effect copies 10m from the boss, one every 15°. Each is scaled by
+        /// Spawns 12 healing-effect copies 10m from the boss, one every 30°. Each is scaled by
         /// scaleMult, and every particle system inside it, including inactive ones, is tinted
         /// translucent green.
         /// </summary>
@@ -348,7 +355,7 @@ namespace ThirdBossMod
             Color warnColor = new Color(0.25f, 0.95f, 0.35f, 0.7f);
             for (int i = 0; i < 12; i++)
             {
-                float angle = i * 360f / 24f * Mathf.Deg2Rad;
+                float angle = i * 360f / 12f * Mathf.Deg2Rad;
                 Vector3 p = transform.position + new Vector3(Mathf.Cos(angle) * 10f, 0.15f, Mathf.Sin(angle) * 10f);
                 if (ZoneSystem.instance != null)
                     p.y = ZoneSystem.instance.GetGroundHeight(p) + 0.15f;

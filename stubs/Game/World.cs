@@ -1,7 +1,8 @@
 // Stand-in for the game's scene and item classes: ZNetScene, ZNetView, ZDO, ZDOID, ItemDrop,
 // OfferingBowl, MessageHud, EnvMan, MusicMan, Localization, ZoneSystem, StringExtensionMethods and
 // the few effect and attack holders the mods touch. Not the game's code: a small working version of
-// what the mods call, for one local player who owns every object.
+// what the mods call, for one local player who owns every object but those whose record is marked
+// as another peer's.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -42,20 +43,31 @@ public class ZDO
     private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
     public readonly ZDOID m_uid = new ZDOID(1, s_nextID++);
 
+    public ZDO() { }
+    private ZDO(ZDO owned) { m_values = owned.m_values; m_uid = owned.m_uid; m_remote = true; }
+    /// <summary>The same record as a peer that does not own it sees it: values set on either show on both.</summary>
+    public ZDO SeenByPeer() => new ZDO(this);
+
     public void Set(string name, bool value) => m_values[name] = value;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out object v) && v is bool b ? b : defaultValue;
+    public void Set(string name, int value) => m_values[name] = value;
+    public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out object v) && v is int i ? i : defaultValue;
+    /// <summary>Set when another peer owns the record.</summary>
+    public bool m_remote;
 }
 
 public class ZNetView : MonoBehaviour
 {
     public bool m_persistent = true;
     private ZDO m_zdo;
+    /// <summary>The record an object loaded from the world takes over; without one it gets a new record.</summary>
+    public static ZDO m_initZDO;
 
-    private void Awake() => m_zdo = new ZDO();
+    private void Awake() { m_zdo = m_initZDO ?? new ZDO(); m_initZDO = null; }
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
-    /// <summary>With one local peer, every object is its own.</summary>
-    public bool IsOwner() => true;
+    /// <summary>Objects are the local peer's unless their record is another peer's.</summary>
+    public bool IsOwner() => m_zdo == null || !m_zdo.m_remote;
 }
 
 public class ZNetScene : MonoBehaviour

@@ -1,5 +1,6 @@
-// Test helpers: the example's world, brought to a calm state before each test (no boss, ritual or
-// loot left, the mods' block windows over), and short ways to offer, summon and hit.
+// Test helpers: the example's world, brought to a calm state before each test (no boss, ritual,
+// loot or other peer's copy left, the mods' block windows over), and short ways to offer, summon
+// and hit.
 using System;
 using System.IO;
 using System.Linq;
@@ -16,6 +17,8 @@ static class Host
     {
         World.Start(Path.Combine(Path.GetTempPath(), "boss-mods-tests-" + Environment.ProcessId));
         Localization.instance.SetLanguage("English");
+        foreach (Character peerCopy in Character.GetAllCharacters().Where(c => c.GetComponent<ZNetView>()?.GetZDO()?.m_remote == true))
+            UnityEngine.Object.DestroyImmediate(peerCopy.gameObject);
         World.FightToTheEnd(1e6f, 400f);
         Frames.Run(16f);
         foreach (ItemDrop item in World.ItemsOnGround()) UnityEngine.Object.Destroy(item.gameObject);
@@ -51,6 +54,19 @@ static class Host
         float before = target.GetHealth();
         target.Damage(hit);
         return before - target.GetHealth();
+    }
+
+    /// <summary>Loads the character again from its record, as a zone reload does, or, for a peer,
+    /// a copy of it as another client that does not own it loads it.</summary>
+    public static Character Load(Character c, bool peer = false)
+    {
+        ZDO zdo = c.GetComponent<ZNetView>().GetZDO();
+        GameObject prefab = World.Scene.GetPrefab(c.name.Replace("(Clone)", ""));
+        Vector3 at = c.transform.position;
+        if (peer) zdo = zdo.SeenByPeer();
+        else UnityEngine.Object.DestroyImmediate(c.gameObject);
+        ZNetView.m_initZDO = zdo;
+        return UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Character>();
     }
 
     public static bool Shown(int from, string text) => World.Hud.m_shown.Skip(from).Any(m => m.Value == text);

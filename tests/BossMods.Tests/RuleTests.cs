@@ -10,6 +10,11 @@ public class RuleTests
     public void SlimeResistsByPhaseIgnoresItsOwnHitsAndSwitchesPhaseEveryMinute()
     {
         Character boss = Host.Summon(0);
+        int minions = World.Living(c => c.name.StartsWith("Minion_")).Count;
+        var peer = Host.Load(boss, peer: true).GetComponent<SlimeBossMod.SlimeCubeController>();
+        boss = Host.Load(boss);
+        Frames.Step();
+        Assert.Equal(minions, World.Living(c => c.name.StartsWith("Minion_")).Count);
         var ctrl = boss.GetComponent<SlimeBossMod.SlimeCubeController>();
         Assert.Equal(SlimeBossMod.SlimePhase.Poison, ctrl.GetPhase());
         Assert.Equal(0f, Host.Hit(boss, h => h.m_damage.m_blunt = 100f));
@@ -19,6 +24,7 @@ public class RuleTests
         int seen = World.Hud.m_shown.Count;
         Frames.Run(60f);
         Assert.NotEqual(SlimeBossMod.SlimePhase.Poison, ctrl.GetPhase());
+        Assert.Equal(ctrl.GetPhase(), peer.GetPhase());
         Assert.Contains(World.Hud.m_shown.Skip(seen), m => m.Value.StartsWith("Slime Cube:"));
         if (ctrl.GetPhase() == SlimeBossMod.SlimePhase.Shield) Assert.Equal(0f, Host.Hit(boss, h => h.m_damage.m_fire = 100f));
     }
@@ -28,6 +34,8 @@ public class RuleTests
     {
         Character boss = Host.Summon(1);
         Assert.Equal(50f, Host.Hit(Host.Player, h => h.m_damage.m_lightning = 40f, boss), 2);
+        Host.Load(boss, peer: true);
+        Frames.Step();
 
         var orbs = World.Living(c => c.name.StartsWith("Minion_LightningOrb"));
         Assert.Equal(2, orbs.Count);
@@ -42,6 +50,10 @@ public class RuleTests
     public void ElderBranchIsImmuneWhileItsTrollsLive()
     {
         Character boss = Host.Summon(2);
+        Host.Load(boss, peer: true);
+        boss = Host.Load(boss);
+        Frames.Step();
+        Assert.Equal(2, World.Living(c => c.m_name == "$minion_treetroll_name").Count);
         int seen = World.Hud.m_shown.Count;
         Assert.Equal(0f, Host.Hit(boss, h => h.m_damage.m_slash = 100f));
         Assert.True(Host.Shown(seen, "Branch of the Elder is invulnerable while Woodland Trolls live!"));
@@ -75,6 +87,32 @@ public class RuleTests
     }
 
     [Fact]
+    public void BroodReloadedMidFightKeepsItsOffspringThenItsWyrmAndPaysOnce()
+    {
+        Character anchor = Host.Summon(3);
+        var brood = World.Living(c => c.name.StartsWith("Minion_ModerOffspring"));
+        foreach (Character c in brood.Skip(1)) World.Strike(c, 1e5f);
+        anchor = Host.Load(anchor);
+        Frames.Run(0.1f);
+        Assert.Empty(World.Living(c => c.name.StartsWith("Boss_PlagueBoneWyrm")));
+        Assert.Equal(brood[0].GetMaxHealth() * 7f, anchor.GetMaxHealth(), 2);
+
+        World.Strike(brood[0], 1e5f);
+        Frames.Run(0.1f);
+        Character wyrm = Assert.Single(World.Living(c => c.name.StartsWith("Boss_PlagueBoneWyrm")));
+        anchor = Host.Load(anchor);
+        Host.Load(anchor, peer: true);
+        Frames.Run(0.1f);
+        Assert.False(anchor.IsDead());
+        Assert.Empty(World.ItemsOnGround());
+        Assert.Equal(wyrm.GetMaxHealth(), anchor.GetMaxHealth());
+
+        World.Strike(wyrm, 1e6f);
+        Frames.Run(1f);
+        Assert.Equal(15, World.ItemsOnGround().Where(i => i.m_itemData.m_dropPrefab.name == "Silver").Sum(i => i.m_itemData.m_stack));
+    }
+
+    [Fact]
     public void AshenWolfTarsPlayersNearbyAndStockTrophiesGoOnlyRightAfterItsDeath()
     {
         Character wolf = Host.Summon(4);
@@ -97,6 +135,8 @@ public class RuleTests
     public void SolarCrystalShieldsFaderUntilItBreaksAndCostsFader3000()
     {
         Character boss = Host.Summon(5);
+        Host.Load(boss, peer: true);
+        Frames.Step();
         Character crystal = Assert.Single(World.Living(c => c.name.StartsWith("Minion_SolarCrystal")));
         Assert.Equal(25f, Host.Hit(boss, h => h.m_damage.m_slash = 100f), 2);
 
@@ -104,6 +144,21 @@ public class RuleTests
         World.Strike(crystal, 1e5f);
         Assert.Equal(3000f, before - boss.GetHealth(), 2);
         Assert.Equal(100f, Host.Hit(boss, h => h.m_damage.m_slash = 100f), 2);
+    }
+
+    [Fact]
+    public void FadersLavaBurnsTheLocalPlayerOffTheIslandsOnceASecondAndNoOtherPeersPlayer()
+    {
+        Character boss = Host.Summon(5);
+        Vector3 lava = Enumerable.Range(0, 36).Select(i => boss.transform.position + Quaternion.Euler(0f, i * 10f, 0f) * Vector3.forward * 50f)
+            .First(SixthBossMod.SolarFaderController.IsPlayerInCustomLava);
+        Player other = Object.Instantiate(World.Scene.GetPrefab("Player"), lava, Quaternion.identity).GetComponent<Player>();
+        Host.Player.transform.position = lava;
+        float before = Host.Player.GetHealth(), otherBefore = other.GetHealth();
+        Frames.Run(1.01f);
+        Object.DestroyImmediate(other.gameObject);
+        Assert.Equal(45f, before - Host.Player.GetHealth(), 2);
+        Assert.Equal(otherBefore, other.GetHealth());
     }
 
     [Fact]
