@@ -29,6 +29,10 @@ namespace SixthBossMod
         private ZNetView _nview;
 
         private bool _arenaBuilt = false;
+        /// <summary>
+        /// The owner's seed for the island layout, read from the ZDO; 0 leaves the draws unseeded.
+        /// </summary>
+        private int _islandSeed = 0;
         private bool _lootDropped = false;
         private float _lavaTickTimer = 0f;
         private float _lavaVfxTimer = 0f;
@@ -87,6 +91,15 @@ namespace SixthBossMod
             if (AltarPos == Vector3.zero) AltarPos = transform.position;
             ActiveInstance = this;
             _arenaCenter = AltarPos;
+            ZDO zdo = _nview != null ? _nview.GetZDO() : null;
+            if (zdo != null)
+            {
+                // The owner stores the arena's centre and island seed once, so every client, and a
+                // reload, builds the same arena in the same place.
+                if (_nview.IsOwner() && zdo.GetInt("arena_seed", 0) == 0) { zdo.Set("arena_center", _arenaCenter); zdo.Set("arena_seed", Random.Range(1, int.MaxValue)); }
+                _arenaCenter = zdo.GetVec3("arena_center", _arenaCenter);
+                _islandSeed = zdo.GetInt("arena_seed", 0);
+            }
             SetSunnyWeather(true);
             BuildFullLavaArena80mAndBasaltPlatforms();
             // Runs after the arena is built, so the crystal appears 3.15 m above the same centre
@@ -264,6 +277,10 @@ namespace SixthBossMod
 
             List<Vector3> spawnedPlatformCenters = new List<Vector3>();
             int attempts = 0;
+            // The islands are drawn from the owner's seed, and the shared generator is put back
+            // after them.
+            Random.State outside = Random.state;
+            if (_islandSeed != 0) Random.InitState(_islandSeed);
             // Rejection sampling: a random point between 15.5 m and 90 m from the centre is
             // dropped if it lies within 7.9 m (measured flat) of an island already placed. The
             // loop stops at 135 islands or 4500 tries, whichever comes first, so a crowded ring
@@ -308,6 +325,7 @@ namespace SixthBossMod
                 // Stores the resting height that Update bobs each island around.
                 _platformBaseY.Add(cand.y);
             }
+            Random.state = outside;
 
             int wallSegs = 72;
             float wallDia = 95f;

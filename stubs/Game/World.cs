@@ -51,6 +51,8 @@ public class ZDO
     public void Set(string name, bool value) => m_values[name] = value;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out object v) && v is bool b ? b : defaultValue;
     public void Set(string name, int value) => m_values[name] = value;
+    public void Set(string name, Vector3 value) => m_values[name] = value;
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => m_values.TryGetValue(name, out object v) && v is Vector3 p ? p : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out object v) && v is int i ? i : defaultValue;
     /// <summary>Set when another peer owns the record.</summary>
     public bool m_remote;

@@ -143,6 +143,9 @@ namespace UnityEngine
         private static System.Random s_rng = new System.Random();
         /// <summary>Seeds the generator, so a run can be repeated.</summary>
         public static void InitState(int seed) => s_rng = new System.Random(seed);
+        /// <summary>The generator as it stands, to be put back after seeded draws.</summary>
+        public struct State { internal System.Random rng; }
+        public static State state { get => new State { rng = s_rng }; set => s_rng = value.rng; }
         public static float value => (float)s_rng.NextDouble();
         /// <summary>The int overload excludes max; with max not above min it returns min.</summary>
         public static int Range(int min, int max) => max <= min ? min : s_rng.Next(min, max);

@@ -137,6 +137,9 @@ public class RuleTests
         Character boss = Host.Summon(5);
         Host.Load(boss, peer: true);
         Frames.Step();
+        var islands = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "BasaltRockIsland")
+            .GroupBy(t => (t.position.x, t.position.z)).ToList();
+        Assert.All(islands, seenTwice => Assert.Equal(2, seenTwice.Count()));
         Character crystal = Assert.Single(World.Living(c => c.name.StartsWith("Minion_SolarCrystal")));
         Assert.Equal(25f, Host.Hit(boss, h => h.m_damage.m_slash = 100f), 2);
 
