@@ -3,7 +3,7 @@
  * breath, frost or cold particle systems within 20 m, recolors them green and spawns a mist puff
  * when any were tinted. Past that cosmetic step, only the ZNetView owner (or an object without a
  * ZNetView) advances the attack timers, so damage is applied by one machine. An 18 s cycle shows a
- * warning ring at 15.5 s and fires the nova at 18 s. UpdateSlamAttack separately lifts the wyrm
+ * warning ring at 15.5 s, on every client, and fires the nova at 18 s. UpdateSlamAttack separately lifts the wyrm
  * along an arc toward the nearest player and hits everything near the landing point.
  */
 using System;
@@ -35,6 +35,10 @@ namespace FourthBossMod
         /// wraps.
         /// </summary>
         private bool _aoeWarned = false;
+        /// <summary>
+        /// The owner's ring count last seen on the ZDO by another client; -1 until first read.
+        /// </summary>
+        private int _ringsSeen = -1;
         /// <summary>
         /// Starting at 6 against a 14 s threshold makes the first slam check happen 8 s after
         /// spawn.
@@ -133,8 +137,15 @@ namespace FourthBossMod
                 }
             }
 
-            // Only the owner runs the attacks and damage; the visuals above run locally.
-            if (_nview != null && !_nview.IsOwner()) return;
+            // Only the owner runs the attacks and damage; the visuals above run locally, and other
+            // clients show the owner's warning ring when its count on the ZDO moves on.
+            if (_nview != null && !_nview.IsOwner())
+            {
+                int rings = _nview.GetZDO() != null ? _nview.GetZDO().GetInt("toxic_rings", 0) : 0;
+                if (_ringsSeen >= 0 && rings != _ringsSeen) ShowToxicShockRing25m();
+                _ringsSeen = rings;
+                return;
+            }
 
             // Poison AoE: warning ring at 15.5s, shockwave at 18s of each cycle
             _aoeTimer += Time.deltaTime;
@@ -144,6 +155,7 @@ namespace FourthBossMod
             {
                 _aoeWarned = true;
                 ShowToxicShockRing25m();
+                if (_nview != null && _nview.GetZDO() != null) _nview.GetZDO().Set("toxic_rings", _nview.GetZDO().GetInt("toxic_rings", 0) + 1);
             }
             
             // Wrapping the timer and the warned flag together starts the next 18 s cycle.
