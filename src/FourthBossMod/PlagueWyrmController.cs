@@ -3,8 +3,8 @@
  * breath, frost or cold particle systems within 20 m, recolors them green and spawns a mist puff
  * when any were tinted. Past that cosmetic step, only the ZNetView owner (or an object without a
  * ZNetView) advances the attack timers, so damage is applied by one machine. An 18 s cycle shows a
- * warning ring at 15.5 s, on every client, and fires the nova at 18 s. UpdateSlamAttack separately lifts the wyrm
- * along an arc toward the nearest player and hits everything near the landing point.
+ * warning ring at 15.5 s, on every client, and fires the nova at 18 s. UpdateSlamAttack separately
+ * lifts the wyrm along an arc toward the nearest player and hits everything near the landing point.
  */
 using System;
 using System.Collections.Generic;
