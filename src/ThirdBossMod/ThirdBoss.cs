@@ -1,11 +1,11 @@
 /*
  * Runs a boss built on a Character. On start it forces a weather environment and the owner spawns
  * two tree-troll guards once per fight, and each frame Update uses the guards' survival as its
- * phase switch. While a guard lives, the boss moves faster, glows green and draws a green 10m ring. Once they are dead
- * it slowly scales up, resizes its collider, turns red and adds a periodic leap with a landing
- * stomp. Visuals run on every client, but chasing, rooting and stomping run only where the
- * ZNetView is owned or missing. DropBranchLoot runs once, and DelayedBossRitual spawns any named
- * boss prefab after a timed run of effects.
+ * phase switch. While a guard lives, the boss moves faster, glows green and draws a green 10m ring.
+ * Once they are dead it slowly scales up, resizes its collider, turns red and adds a periodic leap
+ * with a landing stomp. Visuals run on every client, but chasing, rooting and stomping run only
+ * where the ZNetView is owned or missing. DropBranchLoot runs once, and DelayedBossRitual spawns
+ * any named boss prefab after a timed run of effects.
  */
 using System.Collections.Generic;
 using UnityEngine;
