@@ -132,19 +132,21 @@ namespace FourthBossMod
         }
 
         /// <summary>
-        /// Guarded by both the local flag and a ZDO flag so the wyrm spawns only once per fight.
+        /// Guarded by both the local flag and a ZDO flag so the wyrm spawns only once per fight, and
+        /// only on the owner.
         /// </summary>
         private void StartPhase2Wyrm()
         {
             if (_phase2Active || _wyrmObj != null) return;
             if (_nview != null && _nview.GetZDO() != null)
             {
-                if (_nview.GetZDO().GetBool("brood_phase2", false))
+                if (_nview.GetZDO().GetBool("brood_phase2", false) || !_nview.IsOwner())
                 {
-                    // A reloaded instance follows the wyrm that is still alive.
-                    _phase2Active = true;
+                    // A reloaded instance follows the wyrm that is still alive; another client
+                    // spawns none and waits for the owner's.
                     foreach (Character c in Character.GetAllCharacters())
                         if (c.name.StartsWith("Boss_PlagueBoneWyrm") && !c.IsDead()) { _wyrmObj = c.gameObject; _stageMaxHp = c.GetMaxHealth(); }
+                    _phase2Active = _wyrmObj != null || _nview.IsOwner();
                     return;
                 }
                 _nview.GetZDO().Set("brood_phase2", true);
