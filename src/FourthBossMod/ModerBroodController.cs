@@ -2,10 +2,10 @@
  * Runs the brood fight through the Character it is attached to, using that Character's health bar
  * as the encounter's shared bar. Start forces a dark environment and spawns seven offspring in a
  * ring, marking the spawn on the ZDO so a later instance skips it and takes over the living
- * offspring. While offspring live, Update
- * moves this object to their centroid and sets its health to their combined health. When none is
- * alive it spawns the wyrm at the last survivor's position, then follows the wyrm and mirrors its
- * health. Once the wyrm is gone it drops loot a single time and sets its own health to zero.
+ * offspring. While offspring live, Update moves this object to their centroid and sets its health
+ * to their combined health. When none is alive it spawns the wyrm at the last survivor's position,
+ * then follows the wyrm and mirrors its health. Once the wyrm is gone it drops loot a single time
+ * and sets its own health to zero.
  */
 using System;
 using System.Collections.Generic;

@@ -34,8 +34,8 @@ namespace SlimeBossMod
 
         /// <summary>
         /// Set to the scene only after a whole pass finishes without an exception, so later calls
-        /// with that scene return at once. After an exception the next call tries again, and the name checks in the builders
-        /// skip clones that already exist.
+        /// with that scene return at once. After an exception the next call tries again, and the
+        /// name checks in the builders skip clones that already exist.
         /// </summary>
         private static ZNetScene _registeredScene = null;
         public static bool IsProxyLoot = false;

@@ -1,12 +1,13 @@
 /*
  * Runs a phase-cycling slime boss and a timed boss-spawning ritual as two Unity components.
  * SlimeCubeController animates its cube on every client, while only the network owner advances the
- * 15-second area-blast cycle and the 60-second phase switch, which the other clients follow. ApplyPhase rewrites speed,
- * resistances and colour and summons minions, and the blast reads the current phase to choose its
- * colour, effects and damage type. DropStackedSwampLoot runs once: it drops configured loot, then
- * spawns a hidden, shrunken Bonemass copy and kills it with a player-attributed hit while
- * SlimeBossPlugin flags are set. DelayedBossRitual is created through Schedule, pulses effects
- * each second and instantiates the named boss once its delay elapses, then destroys itself.
+ * 15-second area-blast cycle and the 60-second phase switch, which the other clients follow.
+ * ApplyPhase rewrites speed, resistances and colour and summons minions, and the blast reads the
+ * current phase to choose its colour, effects and damage type. DropStackedSwampLoot runs once: it
+ * drops configured loot, then spawns a hidden, shrunken Bonemass copy and kills it with a
+ * player-attributed hit while SlimeBossPlugin flags are set. DelayedBossRitual is created through
+ * Schedule, pulses effects each second and instantiates the named boss once its delay elapses, then
+ * destroys itself.
  */
 using System;
 using System.Collections.Generic;
