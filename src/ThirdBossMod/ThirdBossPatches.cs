@@ -166,9 +166,9 @@ namespace ThirdBossMod
             // corpses stay to give their loot.
             if ( ThirdBossPlugin.IsProxyLoot
                  || ThirdBossPlugin.BlockVanillaDropsUntil > Time.time
-                 || (__instance != null && UnityEngine.Object.FindObjectsByType<ElderBranchController>(FindObjectsSortMode.None).Length > 0
-                     && (__instance.gameObject.name.ToLower().Contains("troll")
-                                             || __instance.gameObject.name.ToLower().Contains("treetroll"))) )
+                 || (__instance != null && (__instance.gameObject.name.ToLower().Contains("troll")
+                                             || __instance.gameObject.name.ToLower().Contains("treetroll"))
+                     && UnityEngine.Object.FindObjectsByType<ElderBranchController>(FindObjectsSortMode.None).Length > 0) )
             {
                 // Renderers are turned off first, including inactive children, so the body is
                 // invisible during the short destroy delay.
