@@ -1,12 +1,12 @@
 /*
  * Runs a boss encounter around an altar point: on start it forces clear weather, builds a local
- * lava arena from a visual lava sheet, hidden floor colliders, bobbing rock islands and a rim
- * wall, and the owner spawns a shielding crystal. Each frame, Update bobs the islands, scatters fire
- * effects and burns the local player when inside the lava ring but not on an island. Only the network owner, or
- * an object with no ZNetView, also steers the AI toward the closest player, respawns the crystal
- * and runs a warn-then-strike meteor cycle. The static ActiveInstance lets other code query the
- * lava zone and report crystal events. DropAshlandsBossLoot tears the arena down and lands a
- * lethal hit on a hidden, shrunken copy of the Fader prefab.
+ * lava arena from a visual lava sheet, hidden floor colliders, bobbing rock islands and a rim wall,
+ * and the owner spawns a shielding crystal. Each frame, Update bobs the islands, scatters fire
+ * effects and burns the local player when inside the lava ring but not on an island. Only the
+ * network owner, or an object with no ZNetView, also steers the AI toward the closest player,
+ * respawns the crystal and runs a warn-then-strike meteor cycle. The static ActiveInstance lets
+ * other code query the lava zone and report crystal events. DropAshlandsBossLoot tears the arena
+ * down and lands a lethal hit on a hidden, shrunken copy of the Fader prefab.
  */
 using System.Collections.Generic;
 using UnityEngine;
