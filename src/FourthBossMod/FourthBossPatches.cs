@@ -61,13 +61,13 @@ namespace FourthBossMod
 		/// </summary>
 		public static void Schedule(string prefabName, Vector3 pos, int level, float delay)
 		{
-			GameObject gameObject = new GameObject("BossRitual_" + prefabName);
-			gameObject.transform.position = pos;
+			GameObject go = new GameObject("BossRitual_" + prefabName);
+			go.transform.position = pos;
 
-			DelayedBossRitual component = gameObject.AddComponent(typeof(DelayedBossRitual)) as DelayedBossRitual;
-			component.BossPrefabName = prefabName;
-			component.BossLevel = level;
-			component.Delay = delay;
+			DelayedBossRitual ritual = go.AddComponent(typeof(DelayedBossRitual)) as DelayedBossRitual;
+			ritual.BossPrefabName = prefabName;
+			ritual.BossLevel = level;
+			ritual.Delay = delay;
 		}
 
 		private void Start()
@@ -80,11 +80,11 @@ namespace FourthBossMod
 			SpawnRitualPulse(2.5f);
 			// Tries the spawn sound first and falls back to the thunder prefab; with no scene or
 			// neither prefab, no sound plays.
-			GameObject gameObject = ((ZNetScene.instance != null) ? (ZNetScene.instance.GetPrefab("sfx_spawn") ?? ZNetScene.instance.GetPrefab("sfx_thunder")) : null);
+			GameObject sfx = ZNetScene.instance != null ? (ZNetScene.instance.GetPrefab("sfx_spawn") ?? ZNetScene.instance.GetPrefab("sfx_thunder")) : null;
 
-			if (gameObject != null)
+			if (sfx != null)
 			{
-				Instantiate(gameObject, base.transform.position, Quaternion.identity);
+				Instantiate(sfx, transform.position, Quaternion.identity);
 			}
 		}
 
@@ -96,13 +96,13 @@ namespace FourthBossMod
 			}
 			// Fallback chain: if the small spawn effect prefab is missing, a potion effect is used
 			// instead; if both are missing, nothing is shown.
-			GameObject gameObject = ZNetScene.instance.GetPrefab("vfx_spawn_small") ?? ZNetScene.instance.GetPrefab("vfx_Potion_health_medium");
+			GameObject fx = ZNetScene.instance.GetPrefab("vfx_spawn_small") ?? ZNetScene.instance.GetPrefab("vfx_Potion_health_medium");
 
-			if (gameObject != null)
+			if (fx != null)
 			{
-				GameObject gameObject2 = Instantiate(gameObject, base.transform.position + Vector3.up * 0.6f, Quaternion.identity);
+				GameObject pulse = Instantiate(fx, transform.position + Vector3.up * 0.6f, Quaternion.identity);
 				// Scales the instance, not the prefab, so the shared prefab stays unchanged.
-				gameObject2.transform.localScale *= scaleMult;
+				pulse.transform.localScale *= scaleMult;
 			}
 		}
 
@@ -127,19 +127,19 @@ namespace FourthBossMod
 				if (ZNetScene.instance != null)
 				{
 					// Final burst effect, scaled 2.8x, marks the moment of spawning.
-					GameObject gameObject = ZNetScene.instance.GetPrefab("vfx_gdking_stomp") ?? ZNetScene.instance.GetPrefab("vfx_spawn_small");
-					if (gameObject != null)
+					GameObject stomp = ZNetScene.instance.GetPrefab("vfx_gdking_stomp") ?? ZNetScene.instance.GetPrefab("vfx_spawn_small");
+					if (stomp != null)
 					{
-						GameObject gameObject2 = Instantiate(gameObject, base.transform.position + Vector3.up * 0.5f, Quaternion.identity);
-						gameObject2.transform.localScale *= 2.8f;
+						GameObject blast = Instantiate(stomp, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+						blast.transform.localScale *= 2.8f;
 					}
 					// A missing prefab name or absent scene skips the spawn, but the ritual object
 					// is still destroyed below.
 					GameObject prefab = ZNetScene.instance.GetPrefab(BossPrefabName);
 					if (prefab != null)
 					{
-						GameObject gameObject3 = Instantiate(prefab, base.transform.position, Quaternion.identity);
-						Character character = ((gameObject3 != null) ? (gameObject3.GetComponent(typeof(Character)) as Character) : null);
+						GameObject boss = Instantiate(prefab, transform.position, Quaternion.identity);
+						Character character = boss.GetComponent(typeof(Character)) as Character;
 						if (character != null)
 						{
 							// SetLevel is applied only when the spawned object carries a Character
@@ -148,7 +148,7 @@ namespace FourthBossMod
 						}
 					}
 				}
-				Destroy(base.gameObject);
+				Destroy(gameObject);
 			}
 		}
 	}
@@ -191,7 +191,7 @@ namespace FourthBossMod
 			}
 			// Damage aimed at a creature with ModerBroodController is zeroed and the original
 			// Damage call is skipped, unless IsProxyLoot is set.
-			ModerBroodController moderBroodController = ((__instance != null) ? (__instance.GetComponent(typeof(ModerBroodController)) as ModerBroodController) : null);
+			ModerBroodController moderBroodController = __instance.GetComponent(typeof(ModerBroodController)) as ModerBroodController;
 			if (moderBroodController != null && !FourthBossPlugin.IsProxyLoot)
 			{
 				hit?.m_damage.Modify(0f);
@@ -199,7 +199,7 @@ namespace FourthBossMod
 			}
 			if (hit != null && hit.GetAttacker() != null)
 			{
-				ModerOffspringTag moderOffspringTag = ((hit.GetAttacker() != null) ? (hit.GetAttacker().GetComponent(typeof(ModerOffspringTag)) as ModerOffspringTag) : null);
+				ModerOffspringTag moderOffspringTag = hit.GetAttacker().GetComponent(typeof(ModerOffspringTag)) as ModerOffspringTag;
 				
 				if (moderOffspringTag != null)
 				{
@@ -209,15 +209,14 @@ namespace FourthBossMod
 				}
 				else
 				{
-					PlagueWyrmController plagueWyrmController = ((hit.GetAttacker() != null) ? (hit.GetAttacker().GetComponent(typeof(PlagueWyrmController)) as PlagueWyrmController) : null);
+					PlagueWyrmController plagueWyrmController = hit.GetAttacker().GetComponent(typeof(PlagueWyrmController)) as PlagueWyrmController;
 					
 					if (plagueWyrmController != null && hit.m_damage.m_frost > 0f)
 					{
 						// Frost from a PlagueWyrmController attacker adds 65% of its value as
 						// poison, then frost is set to a flat 30. Example: frost 100 becomes
 						// poison +65 and frost 30.
-						ref HitData.DamageTypes damage = ref hit.m_damage;
-						damage.m_poison += hit.m_damage.m_frost * 0.65f;
+						hit.m_damage.m_poison += hit.m_damage.m_frost * 0.65f;
 						hit.m_damage.m_frost = 30f;
 					}
 				}
@@ -233,18 +232,18 @@ namespace FourthBossMod
 			{
 				return;
 			}
-			ModerOffspringTag moderOffspringTag = ((__instance != null) ? (__instance.GetComponent(typeof(ModerOffspringTag)) as ModerOffspringTag) : null);
-			PlagueWyrmController plagueWyrmController = ((__instance != null) ? (__instance.GetComponent(typeof(PlagueWyrmController)) as PlagueWyrmController) : null);
+			ModerOffspringTag moderOffspringTag = __instance.GetComponent(typeof(ModerOffspringTag)) as ModerOffspringTag;
+			PlagueWyrmController plagueWyrmController = __instance.GetComponent(typeof(PlagueWyrmController)) as PlagueWyrmController;
 			
 			// Only the offspring and the wyrm get the extra burst; other deaths pass through
 			// untouched because this prefix returns void.
 			if (moderOffspringTag != null || plagueWyrmController != null)
 			{
-				GameObject gameObject = ZNetScene.instance.GetPrefab("vfx_ice_hit") ?? ZNetScene.instance.GetPrefab("vfx_gdking_stomp");
-				if (gameObject != null)
+				GameObject fx = ZNetScene.instance.GetPrefab("vfx_ice_hit") ?? ZNetScene.instance.GetPrefab("vfx_gdking_stomp");
+				if (fx != null)
 				{
-					GameObject gameObject2 = UnityEngine.Object.Instantiate(gameObject, __instance.transform.position + Vector3.up * 1f, Quaternion.identity);
-					gameObject2.transform.localScale *= 2f;
+					GameObject burst = UnityEngine.Object.Instantiate(fx, __instance.transform.position + Vector3.up * 1f, Quaternion.identity);
+					burst.transform.localScale *= 2f;
 				}
 			}
 		}
@@ -253,23 +252,22 @@ namespace FourthBossMod
 		[HarmonyPostfix]
 		public static void CleanOffspringRagdoll(Ragdoll __instance)
 		{
-			if (!(__instance == null))
+			if (__instance != null)
 			{
-				string text = ((Component)__instance).gameObject.name.ToLower();
 				// During proxy loot or the block window, every ragdoll is hidden, not only
 				// offspring ones. It is made invisible at once and destroyed 0.05 s later.
 				if (FourthBossPlugin.IsProxyLoot || FourthBossPlugin.BlockVanillaDropsUntil > Time.time)
 				{
-					Component[] componentsInChildren = ((Component)__instance).GetComponentsInChildren(typeof(Renderer), true);
-					for (int i = 0; i != componentsInChildren.Length; i++)
+					Component[] renderers = __instance.GetComponentsInChildren(typeof(Renderer), true);
+					for (int i = 0; i != renderers.Length; i++)
 					{
-						Renderer renderer = componentsInChildren[i] as Renderer;
+						Renderer renderer = renderers[i] as Renderer;
 						if (renderer != null)
 						{
 							renderer.enabled = false;
 						}
 					}
-					UnityEngine.Object.Destroy(((Component)__instance).gameObject, 0.05f);
+					UnityEngine.Object.Destroy(__instance.gameObject, 0.05f);
 				}
 			}
 		}
@@ -308,23 +306,23 @@ namespace FourthBossMod
 		[HarmonyPostfix]
 		public static void BlockProxyItems(ItemDrop __instance)
 		{
-			if (!(__instance == null))
+			if (__instance != null)
 			{
-				string name = ((Component)__instance).gameObject.name;
-				string text = ((__instance.m_itemData != null && __instance.m_itemData.m_dropPrefab != null) ? __instance.m_itemData.m_dropPrefab.name : "");
+				string name = __instance.gameObject.name;
+				string dropName = (__instance.m_itemData != null && __instance.m_itemData.m_dropPrefab != null) ? __instance.m_itemData.m_dropPrefab.name : "";
 				// Matches by object name or by the item's drop prefab name, since spawned
 				// instances may carry a suffix on their object name.
-				if (name.Contains("DragonTear") || name.Contains("TrophyDragonQueen") || text == "DragonTear" || text == "TrophyDragonQueen")
+				if (name.Contains("DragonTear") || name.Contains("TrophyDragonQueen") || dropName == "DragonTear" || dropName == "TrophyDragonQueen")
 				{
 					if (FourthBossPlugin.IsProxyLoot || FourthBossPlugin.BlockVanillaDropsUntil > Time.time)
 					{
-						((Component)__instance).gameObject.SetActive(false);
+						__instance.gameObject.SetActive(false);
 						if (ZNetScene.instance != null)
 						{
-							ZNetScene.instance.Destroy(((Component)__instance).gameObject);
+							ZNetScene.instance.Destroy(__instance.gameObject);
 							return;
 						}
-						UnityEngine.Object.Destroy(((Component)__instance).gameObject);
+						UnityEngine.Object.Destroy(__instance.gameObject);
 					}
 				}
 			}
@@ -386,20 +384,20 @@ namespace FourthBossMod
 				user.GetInventory().RemoveItem(item.m_shared.m_name, 1, -1, true);
 				// Horizontal direction from the altar toward the user. If the user stands within
 				// about 0.32 units of the altar center, a fixed forward direction is used instead.
-				Vector3 vector = user.transform.position - __instance.transform.position;
-				vector.y = 0f;
-				if (0.1f > vector.sqrMagnitude)
+				Vector3 toward = user.transform.position - __instance.transform.position;
+				toward.y = 0f;
+				if (toward.sqrMagnitude < 0.1f)
 				{
-					vector = Vector3.forward;
+					toward = Vector3.forward;
 				}
 				// Spawn point is 14 units out along that direction, lifted to 1 unit above ground
 				// height when the zone system is available.
-				Vector3 vector2 = __instance.transform.position + vector.normalized * 14f;
-				float num = ((ZoneSystem.instance != null) ? ZoneSystem.instance.GetGroundHeight(vector2) : vector2.y);
-				vector2.y = num + 1f;
+				Vector3 spawnPos = __instance.transform.position + toward.normalized * 14f;
+				float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(spawnPos) : spawnPos.y;
+				spawnPos.y = ground + 1f;
 				// Random.Range with int bounds excludes the upper bound, so the boss level is 1, 2
 				// or 3.
-				DelayedBossRitual.Schedule(prefab.name, vector2, UnityEngine.Random.Range(1, 4), 6f);
+				DelayedBossRitual.Schedule(prefab.name, spawnPos, UnityEngine.Random.Range(1, 4), 6f);
 				user.Message(MessageHud.MessageType.Center, BroodLoc.Get("summoned"), 0, null);
 				__result = true;
 				return false;
