@@ -124,24 +124,24 @@ namespace SecondBossMod
 			// Uses Wraith as the source when the scene has it, otherwise Deathsquito; a failed
 			// clone aborts silently.
 			string sourceName = (scene.GetPrefab("Wraith") != null) ? "Wraith" : "Deathsquito";
-			GameObject gameObject = PrefabManager.Instance.CreateClonedPrefab(newName, sourceName);
-			if (gameObject == null) return;
+			GameObject go = PrefabManager.Instance.CreateClonedPrefab(newName, sourceName);
+			if (go == null) return;
 
-			Humanoid component = gameObject.GetComponent(typeof(Humanoid)) as Humanoid;
-			if (component != null)
+			Humanoid humanoid = go.GetComponent(typeof(Humanoid)) as Humanoid;
+			if (humanoid != null)
 			{
-				component.m_name = "$minion_lightning_orb";
-				component.m_health = 220f;
-				component.m_faction = Character.Faction.Boss;
+				humanoid.m_name = "$minion_lightning_orb";
+				humanoid.m_health = 220f;
+				humanoid.m_faction = Character.Faction.Boss;
 				// Empty item arrays leave the orb with no weapons or default attacks from the
 				// source creature.
-				component.m_defaultItems = new GameObject[0];
-				component.m_randomWeapon = new GameObject[0];
-				component.m_tolerateFire = true;
-				component.m_tolerateWater = true;
+				humanoid.m_defaultItems = new GameObject[0];
+				humanoid.m_randomWeapon = new GameObject[0];
+				humanoid.m_tolerateFire = true;
+				humanoid.m_tolerateWater = true;
 			}
 
-			Component[] renderers = gameObject.GetComponentsInChildren(typeof(Renderer), true);
+			Component[] renderers = go.GetComponentsInChildren(typeof(Renderer), true);
 			for (int i = 0; i != renderers.Length; i++)
 			{
 				Renderer renderer = renderers[i] as Renderer;
@@ -150,83 +150,83 @@ namespace SecondBossMod
 				if (renderer != null && !(renderer is ParticleSystemRenderer)) renderer.enabled = false;
 			}
 
-			GameObject gameObject2 = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-			gameObject2.name = "VisualLightningOrb";
-			gameObject2.transform.SetParent(gameObject.transform, false);
-			gameObject2.transform.localPosition = new Vector3(0f, 1.8f, 0f);
-			gameObject2.transform.localScale = new Vector3(0.95f, 0.95f, 0.95f);
+			GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+			sphere.name = "VisualLightningOrb";
+			sphere.transform.SetParent(go.transform, false);
+			sphere.transform.localPosition = new Vector3(0f, 1.8f, 0f);
+			sphere.transform.localScale = new Vector3(0.95f, 0.95f, 0.95f);
 
-			Collider collider = (gameObject2.GetComponent(typeof(Collider)) as Collider);
+			Collider collider = sphere.GetComponent(typeof(Collider)) as Collider;
 			// The primitive's collider is removed so the visual sphere does not add a second
 			// physics body to the creature.
 			if (collider != null) Destroy(collider);
 
-			MeshRenderer renderer2 = (gameObject2.GetComponent(typeof(MeshRenderer)) as MeshRenderer);
+			MeshRenderer sphereRenderer = sphere.GetComponent(typeof(MeshRenderer)) as MeshRenderer;
 			// If neither particle shader is found, the sphere keeps its default material.
 			Shader shader = Shader.Find("Particles/Standard Unlit2") ?? Shader.Find("Legacy Shaders/Particles/Additive");
-			if (renderer2 != null && shader != null)
+			if (sphereRenderer != null && shader != null)
 			{
 				Material material = new Material(shader);
 				material.color = new Color(0.25f, 0.75f, 1f, 0.95f);
-				renderer2.material = material;
+				sphereRenderer.material = material;
 			}
 
-			Light light = gameObject2.AddComponent(typeof(Light)) as Light;
+			Light light = sphere.AddComponent(typeof(Light)) as Light;
 			light.type = LightType.Point;
 			light.range = 10f;
 			light.intensity = 4.5f;
 			light.color = new Color(0.2f, 0.7f, 1f, 1f);
 
-			CharacterDrop component2 = gameObject.GetComponent(typeof(CharacterDrop)) as CharacterDrop;
+			CharacterDrop drop = go.GetComponent(typeof(CharacterDrop)) as CharacterDrop;
 			// Drops are cleared so the orb leaves no loot.
-			if (component2 != null) component2.m_drops.Clear();
+			if (drop != null) drop.m_drops.Clear();
 
-			gameObject.AddComponent(typeof(LightningOrbController));
-			AddToZNetScene(scene, gameObject);
+			go.AddComponent(typeof(LightningOrbController));
+			AddToZNetScene(scene, go);
 		}
 
 		private static void CreateSpiritEikthyr(ZNetScene scene, string newName)
 		{
 			if (scene.GetPrefab(newName) != null) return;
 
-			GameObject gameObject = PrefabManager.Instance.CreateClonedPrefab(newName, "Eikthyr");
-			if (gameObject == null) return;
+			GameObject go = PrefabManager.Instance.CreateClonedPrefab(newName, "Eikthyr");
+			if (go == null) return;
 			// Scaling the root enlarges the whole clone by 20%.
-			gameObject.transform.localScale *= 1.2f;
+			go.transform.localScale *= 1.2f;
 
-			Humanoid component = gameObject.GetComponent(typeof(Humanoid)) as Humanoid;
-			if (component != null)
+			Humanoid humanoid = go.GetComponent(typeof(Humanoid)) as Humanoid;
+			if (humanoid != null)
 			{
-				component.m_name = "$boss_spiriteikthyr_name";
-				component.m_boss = true;
-				component.m_bossEvent = "boss_eikthyr";
-				component.m_health = 1100f;
-				component.m_faction = Character.Faction.Boss;
-				component.m_tolerateWater = true;
-				component.m_tolerateFire = true;
-				component.m_staggerWhenBlocked = false;
+				humanoid.m_name = "$boss_spiriteikthyr_name";
+				humanoid.m_boss = true;
+				humanoid.m_bossEvent = "boss_eikthyr";
+				humanoid.m_health = 1100f;
+				humanoid.m_faction = Character.Faction.Boss;
+				humanoid.m_tolerateWater = true;
+				humanoid.m_tolerateFire = true;
+				humanoid.m_staggerWhenBlocked = false;
 				// Empty global key so defeating this boss sets no world progress key.
-				component.m_defeatSetGlobalKey = "";
+				humanoid.m_defeatSetGlobalKey = "";
 
 				List<GameObject> list = new List<GameObject>();
-				if (component.m_defaultItems != null)
+				if (humanoid.m_defaultItems != null)
 				{
-					for (int i = 0; i != component.m_defaultItems.Length; i++)
+					for (int i = 0; i != humanoid.m_defaultItems.Length; i++)
 					{
 						// Keeps only default items whose name contains "stomp". If none match, the
 						// original attack set is left in place rather than emptied.
-						if (component.m_defaultItems[i] != null && component.m_defaultItems[i].name.ToLower().Contains("stomp")) list.Add(component.m_defaultItems[i]);
+						if (humanoid.m_defaultItems[i] != null && humanoid.m_defaultItems[i].name.ToLower().Contains("stomp")) list.Add(humanoid.m_defaultItems[i]);
 					}
 				}
-				if (list.Count > 0) component.m_defaultItems = list.ToArray();
+				if (list.Count > 0) humanoid.m_defaultItems = list.ToArray();
 			}
 
-			MonsterAI component2 = gameObject.GetComponent(typeof(MonsterAI)) as MonsterAI;
-			if (component2 != null)
+			MonsterAI ai = go.GetComponent(typeof(MonsterAI)) as MonsterAI;
+			if (ai != null)
 			{
 				// Empty messages suppress the stock death and alert texts for this clone.
-				component2.m_deathMessage = "";
-				component2.m_alertedMessage = "";
+				ai.m_deathMessage = "";
+				ai.m_alertedMessage = "";
 			}
 
 			Material material = null;
@@ -239,15 +239,15 @@ namespace SecondBossMod
 				if (renderer != null && renderer.sharedMaterial != null) material = new Material(renderer.sharedMaterial);
 			}
 
-			Component[] renderers = gameObject.GetComponentsInChildren(typeof(Renderer), true);
+			Component[] renderers = go.GetComponentsInChildren(typeof(Renderer), true);
 			for (int j = 0; j != renderers.Length; j++)
 			{
-				Renderer renderer2 = renderers[j] as Renderer;
-				if (renderer2 == null || renderer2 is ParticleSystemRenderer) continue;
+				Renderer renderer = renderers[j] as Renderer;
+				if (renderer == null || renderer is ParticleSystemRenderer) continue;
 
 				// The materials getter returns an array of per-renderer instances, so edits take
 				// effect only through the assignment back after the loop.
-				Material[] materials = renderer2.materials;
+				Material[] materials = renderer.materials;
 				for (int k = 0; k != materials.Length; k++)
 				{
 					// The original texture is read before the material is replaced, then restored
@@ -267,22 +267,22 @@ namespace SecondBossMod
 						materials[k].SetColor("_EmissionColor", new Color(0.15f, 0.68f, 1f, 1f) * 1.25f);
 					}
 				}
-				renderer2.materials = materials;
+				renderer.materials = materials;
 			}
 
-			ParticleSystem[] componentsInChildren = gameObject.GetComponentsInChildren<ParticleSystem>(true);
-			Transform[] componentsInChildren2 = gameObject.GetComponentsInChildren<Transform>(true);
-			GameObject gameObject2 = null;
+			ParticleSystem[] particles = go.GetComponentsInChildren<ParticleSystem>(true);
+			Transform[] bones = go.GetComponentsInChildren<Transform>(true);
+			GameObject sparkTemplate = null;
 
-			if (componentsInChildren != null)
+			if (particles != null)
 			{
-				for (int l = 0; l != componentsInChildren.Length; l++)
+				for (int l = 0; l != particles.Length; l++)
 				{
 					// Takes the first child particle system whose name contains "sparc" as a
 					// template for extra sparks.
-					if (componentsInChildren[l] != null && componentsInChildren[l].gameObject.name.ToLower().Contains("sparc"))
+					if (particles[l] != null && particles[l].gameObject.name.ToLower().Contains("sparc"))
 					{
-						gameObject2 = componentsInChildren[l].gameObject;
+						sparkTemplate = particles[l].gameObject;
 						break;
 					}
 				}
@@ -290,24 +290,24 @@ namespace SecondBossMod
 
 			// Requires more than four transforms so the index formula spreads clones across varied
 			// bones.
-			if (gameObject2 != null && componentsInChildren2 != null && componentsInChildren2.Length > 4)
+			if (sparkTemplate != null && bones != null && bones.Length > 4)
 			{
 				for (int m = 0; m != 12; m++)
 				{
 					// Picks every second transform starting at index 3, wrapping around. With 10
 					// transforms the indices are 3, 5, 7, 9, 1, 3, …, so some bones receive
 					// several clones; the root is skipped.
-					Transform transform = componentsInChildren2[(m * 2 + 3) % componentsInChildren2.Length];
-					if (!(transform == null) && !(transform == gameObject.transform))
+					Transform transform = bones[(m * 2 + 3) % bones.Length];
+					if (transform != null && transform != go.transform)
 					{
-						GameObject obj = Instantiate(gameObject2, transform);
-						obj.transform.localPosition = Vector3.zero;
-						obj.transform.localScale *= 1.3f;
+						GameObject spark = Instantiate(sparkTemplate, transform);
+						spark.transform.localPosition = Vector3.zero;
+						spark.transform.localScale *= 1.3f;
 
-						ParticleSystem component3 = obj.GetComponent<ParticleSystem>();
-						if (component3 != null)
+						ParticleSystem ps = spark.GetComponent<ParticleSystem>();
+						if (ps != null)
 						{
-							ParticleSystem.EmissionModule emission = component3.emission;
+							ParticleSystem.EmissionModule emission = ps.emission;
 							// Each clone is 1.3x larger and emits at double the rate of the
 							// template.
 							emission.rateOverTimeMultiplier *= 2f;
@@ -316,22 +316,22 @@ namespace SecondBossMod
 				}
 			}
 
-			Light light = gameObject.AddComponent(typeof(Light)) as Light;
+			Light light = go.AddComponent(typeof(Light)) as Light;
 			light.type = LightType.Point;
 			light.range = 16f;
 			light.intensity = 5.5f;
 			light.color = new Color(0.2f, 0.78f, 1f, 1f);
 
-			Character component4 = gameObject.GetComponent(typeof(Character)) as Character;
+			Character character = go.GetComponent(typeof(Character)) as Character;
 			// An empty EffectList removes the stock death effects, and cleared drops remove its
 			// loot.
-			if (component4 != null) component4.m_deathEffects = new EffectList();
+			if (character != null) character.m_deathEffects = new EffectList();
 
-			CharacterDrop component5 = gameObject.GetComponent(typeof(CharacterDrop)) as CharacterDrop;
-			if (component5 != null) component5.m_drops.Clear();
+			CharacterDrop drop = go.GetComponent(typeof(CharacterDrop)) as CharacterDrop;
+			if (drop != null) drop.m_drops.Clear();
 
-			gameObject.AddComponent(typeof(SpiritEikthyrController));
-			AddToZNetScene(scene, gameObject);
+			go.AddComponent(typeof(SpiritEikthyrController));
+			AddToZNetScene(scene, go);
 		}
 	}
 }
