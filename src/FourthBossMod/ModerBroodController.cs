@@ -117,7 +117,7 @@ namespace FourthBossMod
                 Vector3 pos = transform.position + offset;
                 if (ZoneSystem.instance != null) pos.y = ZoneSystem.instance.GetGroundHeight(pos) + 1f;
                 GameObject brood = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-offset.normalized));
-                Character bc = brood.GetComponent<Character>() as Character;
+                Character bc = brood.GetComponent<Character>();
                 // Only the first offspring's maximum health is read. If it is 1000, the shared bar
                 // becomes 7 × 1000 = 7000.
                 if (bc != null) { bc.SetLevel(lvl); if (summonedHp <= 0f) summonedHp = bc.GetMaxHealth(); }
@@ -163,7 +163,7 @@ namespace FourthBossMod
 
             int lvl = _char != null ? _char.GetLevel() : 1;
             _wyrmObj = UnityEngine.Object.Instantiate(prefab, emergePos, Quaternion.identity);
-            Character wc = _wyrmObj.GetComponent<Character>() as Character;
+            Character wc = _wyrmObj.GetComponent<Character>();
             if (wc != null) { wc.SetLevel(lvl); _stageMaxHp = wc.GetMaxHealth(); }
             // The carrier is renamed and refilled to the wyrm's maximum, so the same bar continues
             // into phase two.
@@ -182,7 +182,7 @@ namespace FourthBossMod
                 for (int i = 0; i < _brood.Count; i++)
                 {
                     if (_brood[i] == null) continue;
-                    Character c = _brood[i].GetComponent<Character>() as Character;
+                    Character c = _brood[i].GetComponent<Character>();
                     // Sums current health and positions of the living offspring for the centroid
                     // and the shared bar.
                     if (c != null && !c.IsDead()) { alive++; hp += c.GetHealth(); center += _brood[i].transform.position; _lastDeathPos = _brood[i].transform.position; }
@@ -204,7 +204,7 @@ namespace FourthBossMod
             }
             else
             {
-                Character wc = _wyrmObj != null ? _wyrmObj.GetComponent<Character>() as Character : null;
+                Character wc = _wyrmObj != null ? _wyrmObj.GetComponent<Character>() : null;
                 if (wc != null && !wc.IsDead())
                 {
                     // Cleared every frame so the wyrm is treated as a ground creature.
@@ -212,7 +212,7 @@ namespace FourthBossMod
                     Player p = Player.GetClosestPlayer(_wyrmObj.transform.position, 120f);
                     if (p != null)
                     {
-                        MonsterAI wmAI = _wyrmObj.GetComponent<MonsterAI>() as MonsterAI;
+                        MonsterAI wmAI = _wyrmObj.GetComponent<MonsterAI>();
                         // SetAlerted is called through AccessTools reflection, which makes the
                         // wyrm engage a player within 120 m without first noticing them.
                         if (wmAI != null && !wmAI.IsAlerted()) AccessTools.Method(typeof(BaseAI), "SetAlerted").Invoke(wmAI, new object[]{ true });
@@ -260,18 +260,18 @@ namespace FourthBossMod
                 GameObject dragon = ZNetScene.instance.GetPrefab("Dragon");
                 if (dragon != null)
                 {
-                    FourthBossPlugin.IsProxyLoot = true; FourthBossPlugin.IsProxyLoot = true;
+                    FourthBossPlugin.IsProxyLoot = true;
                     GameObject proxy = UnityEngine.Object.Instantiate(dragon, transform.position + Vector3.up * 0.5f, Quaternion.identity); proxy.name = "Dragon";
                     proxy.transform.localScale = new Vector3(0.01f, 0.01f, 0.01f);
                     // Marked non-persistent so the proxy is not saved with the world.
-                    ZNetView pnv = proxy.GetComponent<ZNetView>() as ZNetView; if (pnv != null) pnv.m_persistent = false;
+                    ZNetView pnv = proxy.GetComponent<ZNetView>(); if (pnv != null) pnv.m_persistent = false;
                     foreach (var comp in proxy.GetComponentsInChildren(typeof(Renderer), true)) { var r = comp as Renderer; if (r != null) r.enabled = false; }
                     foreach (var comp in proxy.GetComponentsInChildren(typeof(Collider), true)) { var c = comp as Collider; if (c != null) c.enabled = false; }
                     foreach (var comp in proxy.GetComponentsInChildren(typeof(AudioSource), true)) { var a = comp as AudioSource; if (a != null) a.enabled = false; }
-                    Character pchar = proxy.GetComponent<Character>() as Character;
+                    Character pchar = proxy.GetComponent<Character>();
                     // The Dragon's own drop list, death and hit effects and defeat global key are
                     // emptied, so the proxy's death adds none of these.
-                    CharacterDrop cd = proxy.GetComponent<CharacterDrop>() as CharacterDrop; if (cd != null) cd.m_drops.Clear();
+                    CharacterDrop cd = proxy.GetComponent<CharacterDrop>(); if (cd != null) cd.m_drops.Clear();
                     if (pchar != null)
                     {
                         pchar.m_deathEffects = new EffectList(); pchar.m_hitEffects = new EffectList(); pchar.m_defeatSetGlobalKey = "";
@@ -305,7 +305,7 @@ namespace FourthBossMod
             if (prefab == null || amount < 1) return;
             Vector3 spawnPos = transform.position + Vector3.up * 1.5f + UnityEngine.Random.insideUnitSphere * 2f;
             GameObject drop = UnityEngine.Object.Instantiate(prefab, spawnPos, Quaternion.identity);
-            ItemDrop id = drop.GetComponent<ItemDrop>() as ItemDrop; if (id != null) id.SetStack(amount);
+            ItemDrop id = drop.GetComponent<ItemDrop>(); if (id != null) id.SetStack(amount);
         }
     }
 }

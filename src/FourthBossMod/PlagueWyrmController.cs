@@ -103,7 +103,7 @@ namespace FourthBossMod
                             main.startColor = greenSludge;
                             var colorModule = ps.colorOverLifetime;
                             colorModule.enabled = false;
-                            ParticleSystemRenderer renderer = ps.GetComponent<ParticleSystemRenderer>() as ParticleSystemRenderer;
+                            ParticleSystemRenderer renderer = ps.GetComponent<ParticleSystemRenderer>();
                             // Shaders expose different tint names, so each known property is set
                             // only when the material has it.
                             if (renderer != null && renderer.material != null)
@@ -202,11 +202,11 @@ namespace FourthBossMod
                         // the target stands almost directly above or below.
                         if (toTarget.sqrMagnitude > 0.1f) transform.rotation = Quaternion.LookRotation(toTarget.normalized);
 
-                        var mon = GetComponent<MonsterAI>() as MonsterAI;
+                        var mon = GetComponent<MonsterAI>();
                         // The AI is turned off for the scripted flight so it does not steer
                         // against the forced position; the landing branch turns it back on.
                         if (mon != null) mon.enabled = false;
-                        var anim = GetComponent<ZSyncAnimation>() as ZSyncAnimation;
+                        var anim = GetComponent<ZSyncAnimation>();
                         if (anim != null) anim.SetTrigger("takeoff");
                     }
                 }
@@ -223,7 +223,7 @@ namespace FourthBossMod
                 mid.y += Mathf.Sin(p * Mathf.PI) * 9.5f;
                 transform.position = mid;
 
-                var rb = GetComponent<Rigidbody>() as Rigidbody;
+                var rb = GetComponent<Rigidbody>();
                 // Velocity is zeroed every airborne frame so physics does not carry the wyrm away
                 // from the scripted arc.
                 if (rb != null) rb.linearVelocity = Vector3.zero;
@@ -231,9 +231,9 @@ namespace FourthBossMod
                 if (_slamAirTime >= airDuration)
                 {
                     _isSlamJumping = false;
-                    var mon = GetComponent<MonsterAI>() as MonsterAI;
+                    var mon = GetComponent<MonsterAI>();
                     if (mon != null) mon.enabled = true;
-                    var anim = GetComponent<ZSyncAnimation>() as ZSyncAnimation;
+                    var anim = GetComponent<ZSyncAnimation>();
                     if (anim != null) anim.SetTrigger("land");
 
                     Vector3 impactPos = _slamTargetPos;

@@ -168,11 +168,11 @@ namespace SlimeBossMod
         {
             // The non-generic GetComponentsInChildren returns Component[], which is why each
             // element is cast to ParticleSystem.
-            foreach (var comp in fx.GetComponentsInChildren(typeof(ParticleSystem), true) as Component[])
-                if (comp as ParticleSystem is ParticleSystem ps)
+            foreach (var comp in fx.GetComponentsInChildren(typeof(ParticleSystem), true))
+                if (comp is ParticleSystem ps)
                 {
                     var main = ps.main;
-                    main.startColor = (ParticleSystem.MinMaxGradient)c;
+                    main.startColor = c;
                 }
         }
 

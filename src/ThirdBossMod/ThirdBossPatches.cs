@@ -175,7 +175,7 @@ namespace ThirdBossMod
                 Renderer[] rends = __instance.GetComponentsInChildren<Renderer>(true);
                 for ( int i = 0; i < rends.Length; i++ )
                 {
-                    Renderer r = rends[i] as Renderer;
+                    Renderer r = rends[i];
                     if ( r != null ) r.enabled = false;
                 }
                 // The ragdoll object is destroyed 0.05 seconds later.
@@ -198,7 +198,7 @@ namespace ThirdBossMod
                 Renderer[] rends = __instance.GetComponentsInChildren<Renderer>(true);
                 for ( int i = 0; i < rends.Length; i++ )
                 {
-                    Renderer r = rends[i] as Renderer;
+                    Renderer r = rends[i];
                     if ( r != null )
                         r.enabled = false;
                 }
@@ -207,7 +207,7 @@ namespace ThirdBossMod
                 Collider[] cols = __instance.GetComponentsInChildren<Collider>(true);
                 for ( int i = 0; i < cols.Length; i++ )
                 {
-                    Collider c = cols[i] as Collider;
+                    Collider c = cols[i];
                     if ( c != null )
                         c.enabled = false;
                 }
