@@ -433,7 +433,7 @@ namespace FifthBossMod
                 GameObject coreProxy = ZNetScene.instance.GetPrefab("GoblinKing");
                 if (coreProxy != null)
                 {
-                    FifthBossMod.FifthBossPlugin.IsProxyLoot = true; FifthBossMod.FifthBossPlugin.IsProxyLoot = true;
+                    FifthBossPlugin.IsProxyLoot = true;
                     GameObject proxy = UnityEngine.Object.Instantiate(coreProxy, transform.position + Vector3.up * 0.5f, Quaternion.identity);
                     proxy.name = "GoblinKing";
                     proxy.transform.localScale = new Vector3(0.01f, 0.01f, 0.01f);
@@ -469,11 +469,11 @@ namespace FifthBossMod
                         Player p = Player.GetClosestPlayer(transform.position, 60f); if (p == null) p = Player.m_localPlayer;
                         HitData hit = new HitData(); if (p != null) hit.m_attacker = p.GetZDOID();
                         hit.m_point = proxy.transform.position; hit.m_damage.m_blunt = 999999f; hit.m_hitType = HitData.HitType.PlayerHit;
-                        FifthBossMod.FifthBossPlugin.IsProxyLoot = true;
+                        FifthBossPlugin.IsProxyLoot = true;
                         // IsProxyLoot stays true only while Damage runs, and the finally resets it
                         // even if Damage throws. BlockVanillaDropsUntil is set 15 s ahead.
-                        FifthBossMod.FifthBossPlugin.BlockVanillaDropsUntil = Time.time + 15.0f;
-                        try { pc.Damage(hit); } finally { FifthBossMod.FifthBossPlugin.IsProxyLoot = false; }
+                        FifthBossPlugin.BlockVanillaDropsUntil = Time.time + 15.0f;
+                        try { pc.Damage(hit); } finally { FifthBossPlugin.IsProxyLoot = false; }
                     }
                     // The boss flag is dropped after the hit, and the proxy is destroyed 0.35 s
                     // later.

@@ -473,7 +473,6 @@ namespace SecondBossMod
                 if (vanillaPrefab != null)
                 {
                     SecondBossPlugin.IsProxyLoot = true;
-                    SecondBossPlugin.IsProxyLoot = true;
                     GameObject dummyVanilla = UnityEngine.Object.Instantiate(vanillaPrefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
                     dummyVanilla.name = "Eikthyr";
                     // Shrinking to 1 percent and disabling renderers, colliders and audio keeps

@@ -572,7 +572,6 @@ namespace SixthBossMod
                 if (faderPrefab != null)
                 {
                     SixthBossPlugin.IsProxyLoot = true;
-                    SixthBossPlugin.IsProxyLoot = true;
                     // The copy is named "Fader" without the clone suffix, shrunk to 1/100 scale,
                     // and placed 0.5 m above the boss.
                     GameObject lootProxy = Object.Instantiate(faderPrefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);

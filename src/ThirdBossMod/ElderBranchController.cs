@@ -492,7 +492,6 @@ namespace ThirdBossMod
                 if (kingPrefab != null)
                 {
                     ThirdBossPlugin.IsProxyLoot = true;
-                    ThirdBossPlugin.IsProxyLoot = true;
                     GameObject proxy = UnityEngine.Object.Instantiate(kingPrefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
                     proxy.name = "gd_king";
                     proxy.transform.localScale = new Vector3(0.01f, 0.01f, 0.01f);
