@@ -46,7 +46,7 @@ namespace ThirdBossMod
         /// Starts at 2 rather than 0, so the first leap comes 8s after the guards fall and later
         /// leaps every 10s.
         /// </summary>
-        private float _spikeNovaTimer = 2f;
+        private float _leapTimer = 2f;
         /// <summary>
         /// Time.time at which a pending leap lands and stomps. Zero means no landing is pending.
         /// </summary>
@@ -310,14 +310,14 @@ namespace ThirdBossMod
             if (!_vineWarned && Time.time >= _nextVineTime - 1.2f)
             {
                 _vineWarned = true;
-                DrawVineRing5m(0.45f);
+                DrawVineRing10m(0.45f);
             }
 
             if (Time.time >= _nextVineTime)
             {
                 _nextVineTime = Time.time + 10f;
                 _vineWarned = false;
-                CastVineRoot5m();
+                CastVineRoot10m();
             }
 
             // Leap-and-stomp cycle, only in the unshielded phase. The boss gets an upward velocity
@@ -325,10 +325,10 @@ namespace ThirdBossMod
             // contact.
             if (!trollsAlive)
             {
-                _spikeNovaTimer += Time.deltaTime;
-                if (_spikeNovaTimer >= 10f)
+                _leapTimer += Time.deltaTime;
+                if (_leapTimer >= 10f)
                 {
-                    _spikeNovaTimer = 0f;
+                    _leapTimer = 0f;
                     Rigidbody rb = GetComponent(typeof(Rigidbody)) as Rigidbody;
                     if (rb != null) rb.AddForce(Vector3.up * 25.5f, ForceMode.VelocityChange);
                     _slamLandingTime = Time.time + 0.95f;
@@ -346,7 +346,7 @@ namespace ThirdBossMod
         /// scaleMult, and every particle system inside it, including inactive ones, is tinted
         /// translucent green.
         /// </summary>
-        private void DrawVineRing5m(float scaleMult)
+        private void DrawVineRing10m(float scaleMult)
         {
             GameObject ringFx = ZNetScene.instance.GetPrefab("vfx_Potion_health_medium")
                 ?? ZNetScene.instance.GetPrefab("vfx_greydwarf_shaman_heal");
@@ -413,7 +413,7 @@ namespace ThirdBossMod
         /// Spawns 8 small stomp effects 10m out, one every 30°. Then every living Player within 10m
         /// is rooted, poisoned and surrounded by tentacles. Other characters are skipped.
         /// </summary>
-        private void CastVineRoot5m()
+        private void CastVineRoot10m()
         {
             // Root ring at 10m radius
             GameObject rootVfx = ZNetScene.instance.GetPrefab("vfx_gdking_stomp")
@@ -513,8 +513,8 @@ namespace ThirdBossMod
                     Component[] audios = proxy.GetComponentsInChildren(typeof(AudioSource), true);
                     for (int a = 0; a < audios.Length; a++)
                     {
-                        AudioSource src2 = audios[a] as AudioSource;
-                        if (src2 != null) src2.enabled = false;
+                        AudioSource audio = audios[a] as AudioSource;
+                        if (audio != null) audio.enabled = false;
                     }
 
                     Character pc = proxy.GetComponent(typeof(Character)) as Character;
@@ -564,8 +564,8 @@ namespace ThirdBossMod
         {
             GameObject drop = ZNetScene.instance.GetPrefab(itemName);
             if (drop == null || 1 > amount) return;
-            Vector3 pos2 = transform.position + Vector3.up * 1.5f + Random.insideUnitSphere * 1.5f;
-            GameObject go = Instantiate(drop, pos2, Quaternion.identity);
+            Vector3 pos = transform.position + Vector3.up * 1.5f + Random.insideUnitSphere * 1.5f;
+            GameObject go = Instantiate(drop, pos, Quaternion.identity);
             ItemDrop id = go.GetComponent(typeof(ItemDrop)) as ItemDrop;
             if (id != null) id.SetStack(amount);
         }
@@ -603,11 +603,11 @@ namespace ThirdBossMod
         {
             if (MusicMan.instance != null) MusicMan.instance.TriggerMusic("boss_gdking");
             SpawnRitualPulse(2.5f);
-            ZNetScene g0 = ZNetScene.instance;
+            ZNetScene scene = ZNetScene.instance;
             // Prefers the spawn sound and falls back to thunder. Nothing plays if ZNetScene is
             // absent.
-            GameObject sfxSpawn = g0 != null
-                ? (g0.GetPrefab("sfx_spawn") ?? g0.GetPrefab("sfx_thunder"))
+            GameObject sfxSpawn = scene != null
+                ? (scene.GetPrefab("sfx_spawn") ?? scene.GetPrefab("sfx_thunder"))
                 : null;
             if (sfxSpawn != null) Instantiate(sfxSpawn, transform.position, Quaternion.identity);
         }

@@ -26,7 +26,7 @@ namespace ThirdBossMod
         /// <summary>Вожак идёт к ближайшему игроку сам.</summary>
         [HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
         [HarmonyPostfix]
-        public static void ForceWolfChaseOnElderBranch(MonsterAI __instance)
+        public static void ForceChaseOnElderBranch(MonsterAI __instance)
         {
             if ( __instance == null )
                 return;
@@ -166,8 +166,8 @@ namespace ThirdBossMod
             // corpses stay to give their loot.
             if ( ThirdBossPlugin.IsProxyLoot
                  || ThirdBossPlugin.BlockVanillaDropsUntil > Time.time
-                 || (__instance != null && (__instance.gameObject.name.ToLower().Contains("troll")
-                                             || __instance.gameObject.name.ToLower().Contains("treetroll"))
+                 || ((name.Contains("troll")
+                                             || name.Contains("treetroll"))
                      && UnityEngine.Object.FindObjectsByType<ElderBranchController>(FindObjectsSortMode.None).Length > 0) )
             {
                 // Renderers are turned off first, including inactive children, so the body is
@@ -352,9 +352,9 @@ namespace ThirdBossMod
             Vector3 pos = __instance.transform.position + flat.normalized * 14f;
             float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : pos.y;
             pos.y = ground + 1f;
-            // The int overload of Random.Range excludes the upper bound, so count is 1, 2 or 3.
-            int count = UnityEngine.Random.Range(1, 4);
-            DelayedBossRitual.Schedule(prefab.name, pos, count, 6f);
+            // The int overload of Random.Range excludes the upper bound, so level is 1, 2 or 3.
+            int level = UnityEngine.Random.Range(1, 4);
+            DelayedBossRitual.Schedule(prefab.name, pos, level, 6f);
             user.Message(MessageHud.MessageType.Center, BranchLoc.Get("summoned"), 0, null, false);
             __result = true;
             return false;
