@@ -142,7 +142,7 @@ namespace FourthBossMod
             if (_nview != null && !_nview.IsOwner())
             {
                 int rings = _nview.GetZDO() != null ? _nview.GetZDO().GetInt("toxic_rings", 0) : 0;
-                if (_ringsSeen >= 0 && rings != _ringsSeen) ShowToxicShockRing25m();
+                if (_ringsSeen >= 0 && rings != _ringsSeen) ShowToxicShockRing15m();
                 _ringsSeen = rings;
                 return;
             }
@@ -154,7 +154,7 @@ namespace FourthBossMod
             if (!_aoeWarned && _aoeTimer >= 15.5f)
             {
                 _aoeWarned = true;
-                ShowToxicShockRing25m();
+                ShowToxicShockRing15m();
                 if (_nview != null && _nview.GetZDO() != null) _nview.GetZDO().Set("toxic_rings", _nview.GetZDO().GetInt("toxic_rings", 0) + 1);
             }
             
@@ -163,7 +163,7 @@ namespace FourthBossMod
             {
                 _aoeTimer = 0f;
                 _aoeWarned = false;
-                TriggerToxicShockNova25m();
+                TriggerToxicShockNova15m();
             }
 
             // Signature mechanic: periodic jump slam towards the closest player.
@@ -288,7 +288,7 @@ namespace FourthBossMod
         /// Places 56 indicator effects evenly around a 15 m circle, about 6.4° apart. This matches
         /// the nova's 15 m damage radius, so the ring marks where the nova will hit.
         /// </summary>
-        private void ShowToxicShockRing25m()
+        private void ShowToxicShockRing15m()
         {
             GameObject indicator = ZNetScene.instance.GetPrefab("vfx_Potion_health_medium") ?? ZNetScene.instance.GetPrefab("vfx_greydwarf_shaman_heal");
             if (indicator == null) return;
@@ -310,7 +310,7 @@ namespace FourthBossMod
             }
         }
 
-        private void TriggerToxicShockNova25m()
+        private void TriggerToxicShockNova15m()
         {
             // Each effect falls back to a second prefab when the first name is missing; effects
             // whose prefabs are both missing are skipped without stopping the damage below.
