@@ -217,8 +217,8 @@ namespace SixthBossMod
             Character attacker = hit.GetAttacker();
             if (attacker != null && attacker.GetComponent<SolarFaderController>() != null)
             {
-                float ratio = hit.GetTotalDamage();
-                if (ratio > 0f)
+                float total = hit.GetTotalDamage();
+                if (total > 0f)
                 {
                     hit.m_damage.m_blunt = 0f;
                     hit.m_damage.m_slash = 0f;
@@ -226,8 +226,8 @@ namespace SixthBossMod
                     hit.m_damage.m_poison = 0f;
                     hit.m_damage.m_frost = 0f;
                     hit.m_damage.m_spirit = 0f;
-                    hit.m_damage.m_fire = ratio * 0.5f;
-                    hit.m_damage.m_lightning = ratio * 0.5f;
+                    hit.m_damage.m_fire = total * 0.5f;
+                    hit.m_damage.m_lightning = total * 0.5f;
 
                     Player player = __instance as Player;
                     if (player != null)
@@ -444,8 +444,8 @@ namespace SixthBossMod
                 return false;
             }
 
-            GameObject captainPrefab = ZNetScene.instance.GetPrefab("Boss_SolarSeraphFader");
-            if (captainPrefab != null)
+            GameObject bossPrefab = ZNetScene.instance.GetPrefab("Boss_SolarSeraphFader");
+            if (bossPrefab != null)
             {
                 // A refused summon still counts as handled, and the offering is kept.
                 if (!AdditionalBossesMod.BossSummonGuard.CanSummon())
@@ -468,7 +468,7 @@ namespace SixthBossMod
                 ringPos.y = groundHeight + 1.0f;
 
                 DelayedBossRitual.Schedule(
-                    captainPrefab.name,
+                    bossPrefab.name,
                     ringPos,
                     __instance.transform.position,
                     UnityEngine.Random.Range(1, 4),

@@ -139,8 +139,8 @@ namespace SixthBossMod
 
         private void TriggerCrystalNova15m()
         {
-            Vector3 base_pos = transform.position;
-            Vector3 center = new Vector3(base_pos.x, base_pos.y - 1.5f, base_pos.z);
+            Vector3 basePos = transform.position;
+            Vector3 center = new Vector3(basePos.x, basePos.y - 1.5f, basePos.z);
 
             GameObject blastPrefab = ZNetScene.instance.GetPrefab("vfx_FireballHit")
                 ?? ZNetScene.instance.GetPrefab("vfx_gdking_stomp");

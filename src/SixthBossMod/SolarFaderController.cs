@@ -101,7 +101,7 @@ namespace SixthBossMod
                 _islandSeed = zdo.GetInt("arena_seed", 0);
             }
             SetSunnyWeather(true);
-            BuildFullLavaArena80mAndBasaltPlatforms();
+            BuildFullLavaArenaAndBasaltPlatforms();
             // Runs after the arena is built, so the crystal appears 3.15 m above the same centre
             // the arena uses. Only the owner spawns the networked crystal.
             if (_nview == null || _nview.IsOwner()) SpawnAltarCrystal();
@@ -173,7 +173,7 @@ namespace SixthBossMod
             if (ctrl != null) ctrl.OwnerFader = this;
         }
 
-        private void BuildFullLavaArena80mAndBasaltPlatforms()
+        private void BuildFullLavaArenaAndBasaltPlatforms()
         {
             // Guards against building twice, which would duplicate every piece of geometry.
             if (_arenaBuilt) return;
@@ -328,11 +328,11 @@ namespace SixthBossMod
             Random.state = outside;
 
             int wallSegs = 72;
-            float wallDia = 95f;
+            float wallRadius = 95f;
             // Segment length is the circumference divided by the segment count plus 0.6 m of
             // overlap: 2π × 95 / 72 ≈ 8.29, so about 8.89 m. This closes the gaps between
             // neighbouring slabs.
-            float packedSegLen = ((Mathf.PI * 2f * wallDia) / wallSegs) + 0.6f;
+            float packedSegLen = ((Mathf.PI * 2f * wallRadius) / wallSegs) + 0.6f;
 
             for (int w = 0; w < wallSegs; w++)
             {
@@ -340,7 +340,7 @@ namespace SixthBossMod
                 // The cylinder's local Z axis is turned to run along the circle, so each slab is
                 // 1.8 m thick and 8.89 m long. Scaled to 32 m tall and centred 6.8 m below the
                 // floor, it reaches from floorY − 22.8 to floorY + 9.2.
-                Vector3 wPos = new Vector3(_arenaCenter.x + Mathf.Cos(a) * wallDia, floorY - 6.8f, _arenaCenter.z + Mathf.Sin(a) * wallDia);
+                Vector3 wPos = new Vector3(_arenaCenter.x + Mathf.Cos(a) * wallRadius, floorY - 6.8f, _arenaCenter.z + Mathf.Sin(a) * wallRadius);
                 GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 slab.name = "SolarArenaBasaltRimWall";
                 slab.transform.position = wPos;
