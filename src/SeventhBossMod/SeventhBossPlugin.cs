@@ -90,13 +90,13 @@ namespace SeventhBossMod
             if (scene.GetPrefab(newName) != null) return;
             // Clones the game's "BogWitchKvastur" prefab; a null result ends the builder with
             // nothing registered.
-            var source = PrefabManager.Instance.CreateClonedPrefab(newName, "BogWitchKvastur");
-            if (source == null) return;
+            var clone = PrefabManager.Instance.CreateClonedPrefab(newName, "BogWitchKvastur");
+            if (clone == null) return;
 
             // Multiplies the source scale, so a scale of 1 becomes 1.35.
-            source.transform.localScale *= 1.35f; // Большая и внушительная метла
+            clone.transform.localScale *= 1.35f; // Большая и внушительная метла
 
-            var c = source.GetComponent<Character>();
+            var c = clone.GetComponent<Character>();
             if (c != null)
             {
                 c.m_name = "$boss_witchbroom_name"; // Проклятая метла
@@ -116,7 +116,7 @@ namespace SeventhBossMod
                 c.m_defeatSetGlobalKey = "";
             }
 
-            var ai = source.GetComponent<MonsterAI>();
+            var ai = clone.GetComponent<MonsterAI>();
             if (ai != null)
             {
                 // Empty messages replace the source's death and alert texts.
@@ -134,14 +134,14 @@ namespace SeventhBossMod
             }
 
             // Дроп отключен
-            var dropComp = source.GetComponent<CharacterDrop>();
+            var dropComp = clone.GetComponent<CharacterDrop>();
             // The drop component stays, but with an empty list it has nothing to drop.
             if (dropComp != null) dropComp.m_drops.Clear();
 
             // Наш таранный контроллер
-            source.AddComponent<SummonedBroomMinion>();
+            clone.AddComponent<SummonedBroomMinion>();
 
-            AddToZNetScene(scene, source);
+            AddToZNetScene(scene, clone);
         }
 
         // ==========================================
@@ -151,13 +151,13 @@ namespace SeventhBossMod
         {
             // Same guard as the broom: a name already in the scene stops the build.
             if (scene.GetPrefab(newName) != null) return;
-            var source = PrefabManager.Instance.CreateClonedPrefab(newName, "FallenValkyrie");
-            if (source == null) return;
+            var clone = PrefabManager.Instance.CreateClonedPrefab(newName, "FallenValkyrie");
+            if (clone == null) return;
 
             // Shrinks the cloned FallenValkyrie to 0.36 of its scale, e.g. 1 becomes 0.36.
-            source.transform.localScale *= 0.36f; 
+            clone.transform.localScale *= 0.36f; 
 
-            var c = source.GetComponent<Humanoid>();
+            var c = clone.GetComponent<Humanoid>();
             if (c != null)
             {
                 c.m_name = "$boss_mistvalk_name"; 
@@ -310,7 +310,7 @@ namespace SeventhBossMod
                 c.m_randomWeapon = new GameObject[0];
             }
 
-            var ai = source.GetComponent<MonsterAI>();
+            var ai = clone.GetComponent<MonsterAI>();
             if (ai != null)
             {
                 ai.m_deathMessage = ""; 
@@ -334,7 +334,7 @@ namespace SeventhBossMod
                 if (smr != null && smr.sharedMaterial != null) unbjornColor = smr.sharedMaterial.mainTexture;
             }
 
-            var rendsList = source.GetComponentsInChildren(typeof(Renderer), true);
+            var rendsList = clone.GetComponentsInChildren(typeof(Renderer), true);
             for (int i = 0; i < rendsList.Length; i++)
             {
                 var r = rendsList[i] as Renderer;
@@ -356,14 +356,14 @@ namespace SeventhBossMod
             }
 
             // A green point light with a 32 m range is attached to the prefab.
-            var pLight = source.AddComponent<UnityEngine.Light>();
+            var pLight = clone.AddComponent<UnityEngine.Light>();
             pLight.type = LightType.Point;
             pLight.range = 32f; 
             pLight.intensity = 1.6f;
             pLight.color = new Color(0.08f, 0.55f, 0.22f, 1);
 
             // Чистый эффект исчезновения без взрыва
-            var valkChar = source.GetComponent<Character>();
+            var valkChar = clone.GetComponent<Character>();
             if (valkChar != null)
             {
                 valkChar.m_deathEffects = new EffectList();
@@ -378,14 +378,14 @@ namespace SeventhBossMod
             }
 
             // ДРОП ОТКЛЮЧЕН
-            var dropComp = source.GetComponent<CharacterDrop>();
+            var dropComp = clone.GetComponent<CharacterDrop>();
             if (dropComp != null) dropComp.m_drops.Clear();
 
             // Подключаем управляющий скрипт Валькирии (зелёное небо, преследование, ядовитая аура)
-            source.AddComponent<PlagueValkyrieController>();
+            clone.AddComponent<PlagueValkyrieController>();
 
             // Registered last, after all edits and the controller are in place.
-            AddToZNetScene(scene, source);
+            AddToZNetScene(scene, clone);
         }
 
         // ==========================================
@@ -395,19 +395,19 @@ namespace SeventhBossMod
         {
             if (scene.GetPrefab(newName) != null) return;
             // Clones DvergerMageFire and scales it by 1.85.
-            var source = PrefabManager.Instance.CreateClonedPrefab(newName, "DvergerMageFire");
-            if (source == null) return;
+            var clone = PrefabManager.Instance.CreateClonedPrefab(newName, "DvergerMageFire");
+            if (clone == null) return;
 
-            source.transform.localScale *= 1.85f; 
+            clone.transform.localScale *= 1.85f; 
 
-            var vis = source.GetComponent<VisEquipment>();
+            var vis = clone.GetComponent<VisEquipment>();
             // allowDestroyingAssets is true because this object is a prefab rather than a scene
             // instance.
             if (vis != null) UnityEngine.Object.DestroyImmediate(vis, true); 
 
             // Hides the mage's own meshes, both by disabling them and by forcing rendering off,
             // while particle renderers stay visible.
-            var oldRenderers = source.GetComponentsInChildren<Renderer>(true);
+            var oldRenderers = clone.GetComponentsInChildren<Renderer>(true);
             foreach (var r in oldRenderers)
             {
                 if (r is ParticleSystemRenderer) continue;
@@ -420,7 +420,7 @@ namespace SeventhBossMod
             {
                 // A BogWitch copy is placed as a child to act as the visible body: lowered by 0.45
                 // and at unit local scale, so it takes on the parent's 1.85 scale.
-                var bodyModel = UnityEngine.Object.Instantiate(bogWitchPrefab, source.transform);
+                var bodyModel = UnityEngine.Object.Instantiate(bogWitchPrefab, clone.transform);
                 bodyModel.name = "BogWitchVisualModel";
                 bodyModel.transform.localPosition = new Vector3(0f, -0.45f, 0f);
                 bodyModel.transform.localRotation = Quaternion.identity;
@@ -438,7 +438,7 @@ namespace SeventhBossMod
                 for (int i = 0; i < mbs.Length; i++) { if (mbs[i] != null) UnityEngine.Object.DestroyImmediate(mbs[i], true); }
             }
 
-            var humanoid = source.GetComponent<Humanoid>();
+            var humanoid = clone.GetComponent<Humanoid>();
             if (humanoid != null)
             {
                 humanoid.m_name = "$boss_mistwitch_name";
@@ -517,12 +517,12 @@ namespace SeventhBossMod
                 humanoid.m_randomWeapon = new GameObject[0];
             }
 
-            var cap = source.GetComponent<CapsuleCollider>();
+            var cap = clone.GetComponent<CapsuleCollider>();
             // The collider is enlarged for the bigger body. With its center at 1.6 and height 3.2,
             // the capsule spans 0 to 3.2 on the local y axis.
             if (cap != null) { cap.radius = 0.9f; cap.height = 3.2f; cap.center = new Vector3(0, 1.6f, 0); }
 
-            var ai = source.GetComponent<MonsterAI>();
+            var ai = clone.GetComponent<MonsterAI>();
             if (ai != null)
             {
                 ai.m_deathMessage = ""; 
@@ -540,16 +540,16 @@ namespace SeventhBossMod
                 ai.m_alertedEffects = new EffectList();
             }
 
-            var q3Char = source.GetComponent<Character>();
-            if (q3Char != null)
+            var witchChar = clone.GetComponent<Character>();
+            if (witchChar != null)
             {
-                q3Char.m_deathEffects = new EffectList();
+                witchChar.m_deathEffects = new EffectList();
                 // Hit effects are emptied too, so hits on the witch show none of the mage's
                 // effects.
-                q3Char.m_hitEffects = new EffectList();
+                witchChar.m_hitEffects = new EffectList();
                 // Immune to frost, resistant to poison, weak to fire; every other type gets the
                 // struct's default.
-                q3Char.m_damageModifiers = new HitData.DamageModifiers()
+                witchChar.m_damageModifiers = new HitData.DamageModifiers()
                 {
                     m_frost = HitData.DamageModifier.Immune,
                     m_poison = HitData.DamageModifier.Resistant,
@@ -558,11 +558,11 @@ namespace SeventhBossMod
             }
 
             // ДРОП ОТКЛЮЧЕН
-            var dropComp = source.GetComponent<CharacterDrop>();
+            var dropComp = clone.GetComponent<CharacterDrop>();
             if (dropComp != null) dropComp.m_drops.Clear();
 
-            source.AddComponent<BogWitchController>();
-            AddToZNetScene(scene, source);
+            clone.AddComponent<BogWitchController>();
+            AddToZNetScene(scene, clone);
         }
     }
 }
