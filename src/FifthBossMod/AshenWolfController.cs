@@ -572,18 +572,18 @@ namespace FifthBossMod
                     if (impact != null) {
                         var vfx = UnityEngine.Object.Instantiate(impact, transform.position + Vector3.up * 0.5f, Quaternion.identity);
                         vfx.transform.localScale *= 3.5f;
-                        var son = ZNetScene.instance.GetPrefab("sfx_ulv_alerted") ?? ZNetScene.instance.GetPrefab("sfx_gdking_stomp");
-                        if (son != null) UnityEngine.Object.Instantiate(son, transform.position, Quaternion.identity);
+                        var sound = ZNetScene.instance.GetPrefab("sfx_ulv_alerted") ?? ZNetScene.instance.GetPrefab("sfx_gdking_stomp");
+                        if (sound != null) UnityEngine.Object.Instantiate(sound, transform.position, Quaternion.identity);
                     }
 
-                    var fab = ZNetScene.instance.GetPrefab(BossPrefabName);
+                    var bossPrefab = ZNetScene.instance.GetPrefab(BossPrefabName);
                     // An unknown prefab name spawns nothing, but the ritual object is still
                     // destroyed below.
-                    if (fab != null)
+                    if (bossPrefab != null)
                     {
-                        var go = UnityEngine.Object.Instantiate(fab, transform.position, Quaternion.identity);
-                        var co = go.GetComponent<Character>();
-                        if (co != null) co.SetLevel(BossLevel);
+                        var go = UnityEngine.Object.Instantiate(bossPrefab, transform.position, Quaternion.identity);
+                        var character = go.GetComponent<Character>();
+                        if (character != null) character.SetLevel(BossLevel);
                     }
                 }
                 UnityEngine.Object.Destroy(gameObject);
