@@ -77,28 +77,27 @@ public class SixthBossPlugin : BaseUnityPlugin
     public void Awake()
     {
         // PatchAll applies every Harmony patch class found in this assembly under this ID.
-        var harmony = new HarmonyLib.Harmony("com.custom.sixth.boss");
-        harmony.PatchAll();
+        new Harmony("com.custom.sixth.boss").PatchAll();
 
         var loc = LocalizationManager.Instance.GetLocalization();
         // The language names are held in locals because AddTranslation takes them by ref.
-        string l1 = "Russian";
-        string l2 = "Ukrainian";
-        string l3 = "English";
+        string ru = "Russian";
+        string uk = "Ukrainian";
+        string en = "English";
 
         // Keys are written without the "$" that m_name uses on the clones, e.g.
         // "$boss_solarfader_name" resolves through the "boss_solarfader_name" entry.
-        loc.AddTranslation(ref l1, new Dictionary<string, string>()
+        loc.AddTranslation(ref ru, new Dictionary<string, string>()
         {
             { "boss_solarfader_name", "Солнечный Серафим Фейдер" },
             { "minion_solarcrystal_name", "Солнечный Кристалл Алтаря" }
         });
-        loc.AddTranslation(ref l2, new Dictionary<string, string>()
+        loc.AddTranslation(ref uk, new Dictionary<string, string>()
         {
             { "boss_solarfader_name", "Сонячний Серафим Фейдер" },
             { "minion_solarcrystal_name", "Сонячний Кристал Вівтаря" }
         });
-        loc.AddTranslation(ref l3, new Dictionary<string, string>()
+        loc.AddTranslation(ref en, new Dictionary<string, string>()
         {
             { "boss_solarfader_name", "Solar Seraph Fader" },
             { "minion_solarcrystal_name", "Altar Solar Crystal" }
@@ -168,7 +167,7 @@ public class SixthBossPlugin : BaseUnityPlugin
         return null;
     }
 
-    // v3.2.0: СОЛНЕЧНЫЙ КРИСТАЛ АЛТАРЯ (1500 HP)
+    // СОЛНЕЧНЫЙ КРИСТАЛ АЛТАРЯ (1500 HP)
     private static void CreateSolarCrystal(ZNetScene scene, string newName)
     {
         // An existing prefab with this name makes the call a no-op, so retries cannot build a
@@ -339,7 +338,7 @@ public class SixthBossPlugin : BaseUnityPlugin
         light.intensity = 2.0f;
         light.color = new Color(1.0f, 0.82f, 0.25f, 1f);
 
-        // v3.2.2: АБСОЛЮТНОЕ ОТСУТСТВИЕ ЩЕПОК И КАМНЯ ПРИ ПОПАДАНИИ (ГАСИМ ЭФФЕКТЫ В КОРНЕ)
+        // АБСОЛЮТНОЕ ОТСУТСТВИЕ ЩЕПОК И КАМНЯ ПРИ ПОПАДАНИИ (ГАСИМ ЭФФЕКТЫ В КОРНЕ)
         var characterBase = newPrefab.GetComponent(typeof(Character)) as Character;
         if (characterBase != null)
         {
@@ -363,7 +362,7 @@ public class SixthBossPlugin : BaseUnityPlugin
         AddToZNetScene(scene, newPrefab);
     }
 
-    // v3.9.9: КЛОНИРОВАНИЕ СОЛНЕЧНОГО ФЕЙДЕРА
+    // КЛОНИРОВАНИЕ СОЛНЕЧНОГО ФЕЙДЕРА
     private static void CreateSolarFader(ZNetScene scene, string newName)
     {
         // As with the crystal, an existing prefab with this name makes the call a no-op.
