@@ -153,7 +153,7 @@ namespace FifthBossMod
             // Owner-only behaviour below
             if (_nview != null && !_nview.IsOwner()) return;
 
-            // 1. Tactical Teleport to Player's Flank
+            // Tactical Teleport to Player's Flank
             _teleportTimer += Time.deltaTime;
             // From here on the code runs only on the owner. A teleport needs a closest player
             // within 55 m who is at least 6 m away. A closer player leaves the timer unreset, so
@@ -172,13 +172,13 @@ namespace FifthBossMod
                 }
             }
 
-            // 2. Dash Sprint & Chomp
+            // Dash Sprint & Chomp
             UpdateSprintBite();
 
-            // 3. Volcanic Leap Slam Lockout
+            // Volcanic Leap Slam Lockout
             if (_slamCooldown > 0f) _slamCooldown -= Time.deltaTime;
 
-            // 3. Volcanic Leap Slam Execution loop
+            // Volcanic Leap Slam Execution loop
             if (_pendingSlamWaveTime > 0f && Time.time >= _pendingSlamWaveTime)
             {
                 // Cleared before the call so each scheduled slam fires only once.

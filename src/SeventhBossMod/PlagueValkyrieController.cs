@@ -62,7 +62,7 @@ namespace SeventhBossMod
             // Character.
             if (_char == null || _char.IsDead()) return;
 
-            // 0. МУЗЫКА БОССА
+            // МУЗЫКА БОССА
             if (MusicMan.instance != null && Player.GetClosestPlayer(transform.position, 85f) != null)
                 MusicMan.instance.TriggerMusic("boss_queen");
 

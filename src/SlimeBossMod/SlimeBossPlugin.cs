@@ -99,7 +99,7 @@ namespace SlimeBossMod
 
             try
             {
-                // 1. СБОР РОДНЫХ ИГРОВЫХ МАТЕРИАЛОВ НА ЛЕТУ
+                // СБОР РОДНЫХ ИГРОВЫХ МАТЕРИАЛОВ НА ЛЕТУ
                 GameObject bossRef = scene.GetPrefab("BlobMorkBig") ?? scene.GetPrefab("BlobMork") ?? scene.GetPrefab("BlobFrost");
 
                 MatFire = GrabMat(scene, "BlobLava", "Surtling", "BlobElite");                 // Огонь из Лавового Блоба / Сурта
@@ -110,12 +110,12 @@ namespace SlimeBossMod
                 // Minions are reskinned with the poison copy. If it is null, they keep their own
                 // materials but are still tinted.
                 BaseSlimeMaterial = MatPoison;
-                // 2. КЛОНИРОВАНИЕ МИНИОНОВ (с базовыми фоллбэками)
+                // КЛОНИРОВАНИЕ МИНИОНОВ (с базовыми фоллбэками)
                 CreateMinion(scene, "Minion_SlimeDraugrArcher", new string[] { "Draugr_Ranged", "Draugr", "Skeleton_Bow" }, "$minion_slime_archer", 350f, 1.0f, new Color(0.15f, 1f, 0.25f, 0.75f));
                 CreateMinion(scene, "Minion_SlimeDvergerMage", new string[] { "DvergerMage", "DvergerMageFire", "DvergerMageIce", "DvergerMageSupport", "GoblinShaman" }, "$minion_slime_mage", 450f, 1.0f, new Color(1.0f, 0.25f, 0.10f, 0.75f));
                 CreateMinion(scene, "Minion_DeepNorthImp", new string[] { "Wraith", "Ghost" }, "$minion_slime_wraith", 280f, 0.85f, new Color(0.05f, 0.55f, 1.0f, 0.85f));
 
-                // 3. КЛОНИРОВАНИЕ БОССА КУБА И ВСТАВЛЕНИЕ В БАЗУ ИГРЫ Valheim
+                // КЛОНИРОВАНИЕ БОССА КУБА И ВСТАВЛЕНИЕ В БАЗУ ИГРЫ
                 CreateCubeBoss(scene, "Boss_SlimeCube", bossRef);
 
                 _registeredScene = scene;
