@@ -254,7 +254,7 @@ namespace FifthBossMod
 
         private void ApplyTarAura40m()
         {
-            System.Collections.Generic.List<Character> list = new System.Collections.Generic.List<Character>();
+            List<Character> list = new List<Character>();
             // Picks characters within 40 m, skipping itself, dead ones and non-players. With the 1
             // s timer each player gets Tared roughly once a second.
             Character.GetCharactersInRange(transform.position, 40f, list);
@@ -396,7 +396,7 @@ namespace FifthBossMod
             }
 
             // Burn non-boss characters in 14m
-            System.Collections.Generic.List<Character> nearby = new System.Collections.Generic.List<Character>();
+            List<Character> nearby = new List<Character>();
             Character.GetCharactersInRange(slamPos, 14f, nearby);
 
             for (int j = 0; j < nearby.Count; j++)

@@ -74,7 +74,7 @@ namespace SeventhBossMod
             if (!scene.m_prefabs.Contains(go)) scene.m_prefabs.Add(go);
             // m_namedPrefabs is read by reflection; if the field is missing or has another type,
             // the cast gives null and only the list is updated.
-            var namedPrefabs = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene) as System.Collections.Generic.Dictionary<int, GameObject>;
+            var namedPrefabs = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene) as Dictionary<int, GameObject>;
             // The key is the stable hash of the object's name, and indexer assignment overwrites
             // an existing entry instead of throwing on a duplicate key.
             if (namedPrefabs != null) namedPrefabs[go.name.GetStableHashCode()] = go;
@@ -179,7 +179,7 @@ namespace SeventhBossMod
                 c.m_defeatSetGlobalKey = ""; 
 
                 // Оставляем удары и плевок. Срезаем всё с 'spin', 'aoe' и 'whirl'
-                var newWeapons = new System.Collections.Generic.List<GameObject>();
+                var newWeapons = new List<GameObject>();
                 // Each source weapon is either discarded, rebuilt as a poison ranged clone, or
                 // rebuilt as a melee clone. The clones are edited, so the source weapons keep
                 // their values.
@@ -453,7 +453,7 @@ namespace SeventhBossMod
                 humanoid.m_staggerWhenBlocked = false;
                 humanoid.m_defeatSetGlobalKey = ""; 
 
-                var newWeapons = new System.Collections.Generic.List<GameObject>();
+                var newWeapons = new List<GameObject>();
 
                 // Fire bolt cloned from the goblin shaman fireball: 75 fire, 35 blunt, and an
                 // attack range of 28.
@@ -483,7 +483,7 @@ namespace SeventhBossMod
                                     // empty.
                                     var vHit = scene.GetPrefab("vfx_FireballHit") ?? scene.GetPrefab("vfx_gdking_stomp");
                                     var sHit = scene.GetPrefab("sfx_fireball_hit");
-                                    var hitEffectsList = new System.Collections.Generic.List<EffectList.EffectData>();
+                                    var hitEffectsList = new List<EffectList.EffectData>();
                                     if (vHit != null) hitEffectsList.Add(new EffectList.EffectData() { m_prefab = vHit, m_enabled = true, m_scale = true });
                                     if (sHit != null) hitEffectsList.Add(new EffectList.EffectData() { m_prefab = sHit, m_enabled = true });
                                     tHit.m_effectPrefabs = hitEffectsList.ToArray();

@@ -80,7 +80,7 @@ namespace SixthBossMod
             GameObject sfx = ZNetScene.instance != null ? (ZNetScene.instance.GetPrefab("sfx_spawn") ?? ZNetScene.instance.GetPrefab("sfx_thunder")) : null;
             if (sfx != null)
             {
-                UnityEngine.Object.Instantiate<GameObject>(sfx, transform.position, Quaternion.identity);
+                UnityEngine.Object.Instantiate(sfx, transform.position, Quaternion.identity);
             }
         }
 
@@ -94,7 +94,7 @@ namespace SixthBossMod
             GameObject fx = ZNetScene.instance.GetPrefab("vfx_spawn_small") ?? ZNetScene.instance.GetPrefab("fx_lightning_hit");
             if (fx != null)
             {
-                GameObject pulse = UnityEngine.Object.Instantiate<GameObject>(fx, transform.position + Vector3.up * 0.8f, Quaternion.identity);
+                GameObject pulse = UnityEngine.Object.Instantiate(fx, transform.position + Vector3.up * 0.8f, Quaternion.identity);
                 pulse.transform.localScale *= scaleMult;
             }
         }
@@ -126,13 +126,13 @@ namespace SixthBossMod
                     GameObject stomp = ZNetScene.instance.GetPrefab("vfx_gdking_stomp") ?? ZNetScene.instance.GetPrefab("fx_lightning_hit");
                     if (stomp != null)
                     {
-                        GameObject stompFx = UnityEngine.Object.Instantiate<GameObject>(stomp, transform.position + Vector3.up * 0.6f, Quaternion.identity);
+                        GameObject stompFx = UnityEngine.Object.Instantiate(stomp, transform.position + Vector3.up * 0.6f, Quaternion.identity);
                         stompFx.transform.localScale *= 3.5f;
                     }
                     GameObject thunder = ZNetScene.instance.GetPrefab("sfx_thunder") ?? ZNetScene.instance.GetPrefab("sfx_gdking_stomp");
                     if (thunder != null)
                     {
-                        UnityEngine.Object.Instantiate<GameObject>(thunder, transform.position, Quaternion.identity);
+                        UnityEngine.Object.Instantiate(thunder, transform.position, Quaternion.identity);
                     }
 
                     // If the prefab can't be found, the effects still play but no boss appears;
@@ -140,7 +140,7 @@ namespace SixthBossMod
                     GameObject prefab = ZNetScene.instance.GetPrefab(BossPrefabName);
                     if (prefab != null)
                     {
-                        GameObject boss = UnityEngine.Object.Instantiate<GameObject>(prefab, transform.position, Quaternion.identity);
+                        GameObject boss = UnityEngine.Object.Instantiate(prefab, transform.position, Quaternion.identity);
                         SolarFaderController fader = boss.GetComponent<SolarFaderController>();
                         // Gives the boss's controller the bowl position instead of the spawn
                         // point, which lies 18 units away.
