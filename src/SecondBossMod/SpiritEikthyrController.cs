@@ -297,7 +297,7 @@ namespace SecondBossMod
 
             // An entry is removed if Unity reports it destroyed, or if it has a Character that is
             // dead; an orb without a Character stays counted.
-            _orbs.RemoveAll(o => o == null || (o.GetComponent(typeof(Character)) as Character) != null && (o.GetComponent(typeof(Character)) as Character).IsDead());
+            _orbs.RemoveAll(o => o == null || o.GetComponent(typeof(Character)) is Character c && c.IsDead());
             if (_orbs.Count < 2)
             {
                 _orbRespawnTimer += Time.deltaTime;

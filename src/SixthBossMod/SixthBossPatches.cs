@@ -318,7 +318,7 @@ namespace SixthBossMod
         public static void CleanProxyRagdoll(Ragdoll __instance)
         {
             if (__instance == null) return;
-            if (SixthBossPlugin.IsProxyLoot || (SixthBossPlugin.BlockVanillaDropsUntil > Time.time) || (__instance != null && __instance.transform.localScale.x < 0.05f))
+            if (SixthBossPlugin.IsProxyLoot || (SixthBossPlugin.BlockVanillaDropsUntil > Time.time) || __instance.transform.localScale.x < 0.05f)
             {
                 __instance.gameObject.SetActive(false);
                 if (ZNetScene.instance != null) ZNetScene.instance.Destroy(__instance.gameObject);
@@ -380,7 +380,7 @@ namespace SixthBossMod
             // prefab name covers objects with other names.
             if (name.Contains("FaderDrop") || name.Contains("TrophyFader") || dropName == "FaderDrop" || dropName == "TrophyFader")
             {
-                if (SixthBossPlugin.IsProxyLoot || (SixthBossPlugin.BlockVanillaDropsUntil > Time.time) || (__instance != null && __instance.transform.localScale.x < 0.05f))
+                if (SixthBossPlugin.IsProxyLoot || (SixthBossPlugin.BlockVanillaDropsUntil > Time.time) || __instance.transform.localScale.x < 0.05f)
                 {
                     __instance.gameObject.SetActive(false);
                     if (ZNetScene.instance != null) ZNetScene.instance.Destroy(__instance.gameObject);

@@ -263,8 +263,8 @@ namespace ThirdBossMod
                 // window or a troll-named object applies; otherwise they drop as usual.
                 if ( ThirdBossPlugin.IsProxyLoot
                      || ThirdBossPlugin.BlockVanillaDropsUntil > Time.time
-                     || (__instance != null && (__instance.gameObject.name.ToLower().Contains("troll")
-                                                 || __instance.gameObject.name.ToLower().Contains("treetroll"))) )
+                     || (__instance.gameObject.name.ToLower().Contains("troll")
+                                                 || __instance.gameObject.name.ToLower().Contains("treetroll")) )
                 {
                     // Deactivating first hides the item at once, before the networked destroy
                     // through ZNetScene or the plain Unity destroy takes effect.
