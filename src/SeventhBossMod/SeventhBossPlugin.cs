@@ -254,19 +254,19 @@ namespace SeventhBossMod
                                             // Projectile damage is set to the item values (poison
                                             // 95, blunt 25, fire 0), so a hit deals the same as
                                             // the weapon.
-                                            var mp = spitProjPrefab.GetComponent<Projectile>();
-                                            if (mp != null)
+                                            var projectile = spitProjPrefab.GetComponent<Projectile>();
+                                            if (projectile != null)
                                             {
-                                                mp.m_damage.m_fire = 0.0f;
-                                                mp.m_damage.m_poison = 95.0f;
-                                                mp.m_damage.m_blunt = 25.0f;
-                                                var tHit = new EffectList();
+                                                projectile.m_damage.m_fire = 0.0f;
+                                                projectile.m_damage.m_poison = 95.0f;
+                                                projectile.m_damage.m_blunt = 25.0f;
+                                                var hitEffects = new EffectList();
                                                 // Falls back to the shaman heal effect if the blob
                                                 // effect is missing; if both are missing, the hit
                                                 // effect list stays empty.
-                                                var gH = scene.GetPrefab("vfx_blob_attack") ?? scene.GetPrefab("vfx_greydwarf_shaman_heal");
-                                                if (gH != null) tHit.m_effectPrefabs = new EffectList.EffectData[] { new EffectList.EffectData() { m_prefab = gH, m_enabled = true, m_scale = true } };
-                                                mp.m_hitEffects = tHit;
+                                                var hitFx = scene.GetPrefab("vfx_blob_attack") ?? scene.GetPrefab("vfx_greydwarf_shaman_heal");
+                                                if (hitFx != null) hitEffects.m_effectPrefabs = new EffectList.EffectData[] { new EffectList.EffectData() { m_prefab = hitFx, m_enabled = true, m_scale = true } };
+                                                projectile.m_hitEffects = hitEffects;
                                             }
                                             // The projectile is registered before the weapon
                                             // points at it, so the scene can look it up by name.
@@ -473,11 +473,11 @@ namespace SeventhBossMod
                             var projPrefab = PrefabManager.Instance.CreateClonedPrefab("BogWitch_MagicBolt_Proj", boltItem.m_itemData.m_shared.m_attack.m_attackProjectile.name);
                             if (projPrefab != null)
                             {
-                                var mp = projPrefab.GetComponent<Projectile>();
-                                if (mp != null)
+                                var projectile = projPrefab.GetComponent<Projectile>();
+                                if (projectile != null)
                                 {
-                                    mp.m_aoe = 3.5f;
-                                    var tHit = new EffectList();
+                                    projectile.m_aoe = 3.5f;
+                                    var hitEffects = new EffectList();
                                     // The hit effect list is built from whichever of the visual
                                     // and sound prefabs exist; if neither exists, the list is
                                     // empty.
@@ -486,8 +486,8 @@ namespace SeventhBossMod
                                     var hitEffectsList = new List<EffectList.EffectData>();
                                     if (vHit != null) hitEffectsList.Add(new EffectList.EffectData() { m_prefab = vHit, m_enabled = true, m_scale = true });
                                     if (sHit != null) hitEffectsList.Add(new EffectList.EffectData() { m_prefab = sHit, m_enabled = true });
-                                    tHit.m_effectPrefabs = hitEffectsList.ToArray();
-                                    mp.m_hitEffects = tHit;
+                                    hitEffects.m_effectPrefabs = hitEffectsList.ToArray();
+                                    projectile.m_hitEffects = hitEffects;
                                 }
                                 AddToZNetScene(scene, projPrefab);
                                 boltItem.m_itemData.m_shared.m_attack.m_attackProjectile = projPrefab;

@@ -41,10 +41,10 @@ public class SummonedBroomMinion : MonoBehaviour
 
         GameObject broom = Instantiate(prefab, startPos, Quaternion.identity);
         
-        var sum = broom.GetComponent<SummonedBroomMinion>();
+        var minion = broom.GetComponent<SummonedBroomMinion>();
         // Owner is set before this method returns, which is before the minion's first Update, so
         // even an immediate explosion knows whom to skip.
-        if (sum != null) sum.Owner = owner;
+        if (minion != null) minion.Owner = owner;
 
         var ai = broom.GetComponent<MonsterAI>();
         if (ai != null) ai.Alert();
