@@ -430,11 +430,11 @@ namespace FifthBossMod
             
             try
             {
-                GameObject coreProxy = ZNetScene.instance.GetPrefab("GoblinKing");
-                if (coreProxy != null)
+                GameObject goblinKingPrefab = ZNetScene.instance.GetPrefab("GoblinKing");
+                if (goblinKingPrefab != null)
                 {
                     FifthBossPlugin.IsProxyLoot = true;
-                    GameObject proxy = UnityEngine.Object.Instantiate(coreProxy, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+                    GameObject proxy = UnityEngine.Object.Instantiate(goblinKingPrefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
                     proxy.name = "GoblinKing";
                     proxy.transform.localScale = new Vector3(0.01f, 0.01f, 0.01f);
                     var px = proxy.GetComponent<ZNetView>();
