@@ -167,7 +167,7 @@ namespace ThirdBossMod
             if ( ThirdBossPlugin.IsProxyLoot
                  || ThirdBossPlugin.BlockVanillaDropsUntil > Time.time
                  || ((name.Contains("troll")
-                                             || name.Contains("treetroll"))
+                       || name.Contains("treetroll"))
                      && UnityEngine.Object.FindObjectsByType<ElderBranchController>(FindObjectsSortMode.None).Length > 0) )
             {
                 // Renderers are turned off first, including inactive children, so the body is
@@ -264,7 +264,7 @@ namespace ThirdBossMod
                 if ( ThirdBossPlugin.IsProxyLoot
                      || ThirdBossPlugin.BlockVanillaDropsUntil > Time.time
                      || (__instance.gameObject.name.ToLower().Contains("troll")
-                                                 || __instance.gameObject.name.ToLower().Contains("treetroll")) )
+                         || __instance.gameObject.name.ToLower().Contains("treetroll")) )
                 {
                     // Deactivating first hides the item at once, before the networked destroy
                     // through ZNetScene or the plain Unity destroy takes effect.
